@@ -1712,12 +1712,12 @@ namespace ODBC_SNP_Prj
                         TheLogRec.Fields["Password"].Value = Pass2;
                         TheLogRec.Update();
                         UserName = (TheLogRec.Fields["Name"].Value.o() + " " + TheLogRec.Fields["FName"].Value.o()).Trim();
-                        FlashUserChk = string.Format("{0}", NorlaRex.Utilities.Utils.TheGlobal.EVNELIN_Checksum(Login, Pass2, "FLASH"));
+                        FlashUserChk = string.Format("{0}", NorlaRex.Utilities.Utils.TheGlobal.YVDA_Checksum(Login, Pass2, "FLASH"));
                         FlashUser = Login;
                     }
                     else
                     {
-                        FlashUserChk = string.Format("{0}", NorlaRex.Utilities.Utils.TheGlobal.EVNELIN_Checksum(Login, Pass1, "FLASH"));
+                        FlashUserChk = string.Format("{0}", NorlaRex.Utilities.Utils.TheGlobal.YVDA_Checksum(Login, Pass1, "FLASH"));
                         UserName = (TheLogRec.Fields["Name"].Value.o() + " " + TheLogRec.Fields["FName"].Value.o()).Trim();
                         FlashUser = Login;
                     }
@@ -1789,7 +1789,7 @@ namespace ODBC_SNP_Prj
                     return false;
                 }
                 string myPass = TheLogRec.Fields["Password"].Value.o();
-                if (FlashUserChk == string.Format("{0}", NorlaRex.Utilities.Utils.TheGlobal.EVNELIN_Checksum(Login, myPass, "FLASH")))
+                if (FlashUserChk == string.Format("{0}", NorlaRex.Utilities.Utils.TheGlobal.YVDA_Checksum(Login, myPass, "FLASH")))
                 {
                     TabPlus = Boolean.Parse(TheLogRec.Fields["TabPlus"].Value.o());
                     TabPro = Boolean.Parse(TheLogRec.Fields["TabPro"].Value.o());

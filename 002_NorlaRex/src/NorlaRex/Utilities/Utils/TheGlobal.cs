@@ -8,8 +8,6 @@ using System.Security.AccessControl;
 
 using ADODB;
 
-using Database;
-using Database.Etats;
 using NorlaRex.Utilities.Utils;
 using System.Drawing;
 using NorlaRex.Utilities.Extended;
