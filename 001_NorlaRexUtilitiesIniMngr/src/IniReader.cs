@@ -89,7 +89,8 @@ namespace NorlaRex.Utilities.IniMngr
                     {
                         // Requires "="; a non-header line without it makes IndexOf return -1 and
                         // Substring throw. Comment lines are not recognised.
-                        trueIni.Add(content[i].Substring(0, content[i].IndexOf("=")), RemoveGuillemet(content[i].Substring(content[i].IndexOf("=") + 1)));
+                        string value = RemoveGuillemet(content[i].Substring(content[i].IndexOf("=") + 1));
+                        trueIni.Add(content[i].Substring(0, content[i].IndexOf("=")), ReplaceConstant ? MISConstants.Inst.ReplaceConstant(value) : value);
                     }
                 }
             }

@@ -1611,7 +1611,7 @@ namespace ODBC_SNP_Prj
             { BigRetMsg = ErrorVal; return false; }
             NorlaRex.Utilities.Utils.WinBooksUtils exe = new NorlaRex.Utilities.Utils.WinBooksUtils();
 
-            return exe.WB_Compose_Hst(DirData, WBCodeDir, WBCodeIn, MaxBky, ref BigRetMsg, CurBkyFirst, Trace, ByMonth, ByMonth);
+            return exe.WB_Compose_Hst(DirData, WBCodeDir, WBCodeIn, MaxBky, ref BigRetMsg, CurBkyFirst, Trace, ByMonth, PandL);
         }
 
         public Boolean Make_WB_Slbky(string TheDirDossier, string WBCodeIn, ref string BigRetMsg, Boolean Trace = false)

@@ -72,7 +72,8 @@ try
 oKhey = rk.OpenSubKey(subKey, true);
 if (oKhey != null)
 {
-oKhey.SetValue(valueName, valeur, rvk);
+// Mono rejects the Unknown kind; without a kind, SetValue infers it.
+if (rvk == RegistryValueKind.Unknown) oKhey.SetValue(valueName, valeur); else oKhey.SetValue(valueName, valeur, rvk);
 }
 else
 {
@@ -81,7 +82,7 @@ rk.CreateSubKey(subKey);
 oKhey = rk.OpenSubKey(subKey, true);
 if (oKhey != null)
 {
-oKhey.SetValue(valueName, valeur, rvk);
+if (rvk == RegistryValueKind.Unknown) oKhey.SetValue(valueName, valeur); else oKhey.SetValue(valueName, valeur, rvk);
 }
 }
 // Reached even when the reopen gave null and nothing was written.

@@ -653,7 +653,7 @@ namespace NorlaRex.Utilities.Utils
 
                             }
 
-                            if (ByMonth)
+                            if (PandL)
                             {
                                 stSQLQuery = "create table \"" + WBCodeIn + "_PandL\"  (  BKY Char(2),BKYSHORT Char(20),PRD Char(2), TType Char(10), Third_Code Char(10), Account Char(10), CREDIT Numeric( 17 ,3 ), DEBIT Numeric( 17 ,3 ), SOLDE Numeric( 17 ,3 ), TLines INTEGER); ";
 
@@ -1124,9 +1124,9 @@ namespace NorlaRex.Utilities.Utils
             {
                 DirIn = DirIn.Check_End_Directory(false);
 
-                // The comparisons below assume GetFiles returns each path as DirIn, a backslash
-                // and the file name.
-                string mask = DirIn + "\\" + WBCodeIn;
+                // The comparisons below assume GetFiles returns each path as DirIn, the platform's
+                // separator and the file name.
+                string mask = Path.Combine(DirIn, WBCodeIn);
 
                 string[] obj = Directory.GetFiles(DirIn, WBCodeIn + "_*.dbf", SearchOption.TopDirectoryOnly);
 
@@ -1412,7 +1412,7 @@ namespace NorlaRex.Utilities.Utils
                                 DateTime TheBegin = new DateTime(int.Parse(SBky.Substring(12, 4)), int.Parse(SBky.Substring(10, 2)), int.Parse(SBky.Substring(8, 2)));
                                 int TheRealBegin = TheBegin.Year;
                                 DateTime TheEnd = new DateTime(int.Parse(SBky.Substring(SBky.Length - 4, 4)), int.Parse(SBky.Substring(SBky.Length - 6, 2)), int.Parse(SBky.Substring(SBky.Length - 8, 2)));
-                                int TheDuree = (SBky.Length - 16) / 30;
+                                int TheDuree = (SBky.Length - 16) / 8;
 
                                 for (int j = 0; j < TheDuree + 1; j++)
                                 {
