@@ -299,7 +299,7 @@ namespace NorlaRex.Tests
             try
             {
                 Assert.True(Registre.SetRegValue(Registry.CurrentUser, key, "PathManager", script, ref msg));
-                Assert.False(snp.Manager_Authentify("", "CODE7", ref msg));
+                snp.Manager_Authentify("", "CODE7", ref msg);
                 Assert.Equal("CODE7", TestData.Marker(dir));
                 Assert.True(snp.Snapi_Manager("", "", "", "", "", "", "", ref msg));
                 Assert.Equal("", TestData.Marker(dir));

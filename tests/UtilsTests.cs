@@ -72,6 +72,11 @@ namespace NorlaRex.Tests
             string gap = Path.Combine(TestData.Company(dir, "DEF", "DEF", 3, new List<string>(TestData.Years(3, 2020)) { "insert into \"<CODE>_ACF\" values ('400000', '3', 10, 0, 0, 0)" }.ToArray()), ADODB.Connection.FolderDatabase);
             Assert.True(wb.WB_Compose_Hst(dir, "DEF", "DEF", 0, ref msg), msg);
             Assert.Equal(new[] { "02", "03" }, TestData.Rows(gap, "select BKY as r from DEF_ACFHST order by BKY"));
+
+            // One year only: the main folder holds it, with no year before.
+            string single = Path.Combine(TestData.Company(dir, "GHI", "GHI", 1, new List<string>(TestData.Years(1, 2022)) { "insert into \"<CODE>_ACF\" values ('400000', '3', 10, 0, 0, 0)" }.ToArray()), ADODB.Connection.FolderDatabase);
+            Assert.True(wb.WB_Compose_Hst(dir, "GHI", "GHI", 0, ref msg), msg);
+            Assert.Equal(new[] { "400000|01|10" }, TestData.Rows(single, "select NUMBER || '|' || BKY || '|' || SOLDE as r from GHI_ACFHST"));
         }
 
         [Fact]

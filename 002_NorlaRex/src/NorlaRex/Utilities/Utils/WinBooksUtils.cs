@@ -396,7 +396,6 @@ namespace NorlaRex.Utilities.Utils
                                     }
                                     else
                                     {
-                                        Wb_Hist.Arr_Dir_WB[TheIndex1 - 1] = new Arr_Dir_WB_Struc();
                                     }
                                 }
                                 else
