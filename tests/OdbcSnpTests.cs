@@ -101,7 +101,7 @@ namespace NorlaRex.Tests
             Assert.False(snp.GetRecSetSqlPro("select 1", "", dir, "", "", "", "", "", ref msg));
             Assert.Equal("Activation key missing", msg);
             msg = null;
-            Assert.False(snp.Get_Extra_Sql(Controller(), "GETLIST", "", ref list, ref msg));
+            Assert.False(snp.Get_Extra_Sql(Path.Combine(dir, "controller.mdb"), "GETLIST", "", ref list, ref msg));
             Assert.Equal("Activation key missing", msg);
             msg = null;
             Assert.False(snp.Make_WB_History(dir, "ABC", "ABC", 0, ref msg));
