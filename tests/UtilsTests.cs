@@ -22,8 +22,8 @@ namespace NorlaRex.Tests
         {
             List<string> main = new List<string>(TestData.Years(2, 2021))
             {
-                "insert into \"<CODE>_ACF\" values ('400000', '3', 1200.456, 200.1, 0, 0), ('600000', '3', 50, 0, 0, 0), ('100000', '1', 10, 0, 0, 0), ('700000', '3', 0, 0, 5, 5)",
-                "insert into \"<CODE>_CSF\" values ('C001', '1', 100, 40, 0, 0), ('C002', '3', 1, 1, 0, 0)",
+                "insert into \"<CODE>_ACF\" values ('400000', '3', 1200.456, 200.1, 300, 50), ('600000', '3', 50, 0, 80, 0), ('100000', '1', 10, 0, 0, 0), ('700000', '3', 0, 0, 5, 9)",
+                "insert into \"<CODE>_CSF\" values ('C001', '1', 100, 40, 70, 20), ('C002', '3', 1, 1, 0, 0)",
                 "insert into \"<CODE>_ACT\" values ('2', '01', '600000', 'C001', 100, 'D1', 'ACH', '1', '3'), ('2', '01', '600000', 'C001', -40, 'D2', 'ACH', '1', '3'), " +
                 "('2', '02', '400000', null, 25, 'D3', 'VEN', '2', '1'), ('2', '01', '400000', null, 7, 'D4', 'REOPEN', '2', '1')",
             };
@@ -40,12 +40,12 @@ namespace NorlaRex.Tests
             string msg = "";
             Assert.True(wb.WB_Compose_Hst(dir, "ABC", "ABC", 0, ref msg, true, true, true, true), msg);
 
-            Assert.Equal(new[] { "400000|01|200", "400000|02|1000.36", "600000|02|50" },
+            Assert.Equal(new[] { "400000|01|200", "400000|02|1250.36", "600000|02|80", "700000|02|-4" },
                 TestData.Rows(db, "select NUMBER || '|' || BKY || '|' || SOLDE as r from ABC_ACFHST order by BKY, NUMBER"));
-            Assert.Equal(new[] { "400000|1000.36|200", "600000|50|" },
+            Assert.Equal(new[] { "400000|1250.36|200", "600000|80|", "700000|-4|" },
                 TestData.Rows(db, "select NUMBER || '|' || Sol_2022 || '|' || ifnull(Sol_2021, '') as r from ABC_ACFGLB order by NUMBER"));
-            Assert.Equal(new[] { "C001|02|60" }, TestData.Rows(db, "select NUMBER || '|' || BKY || '|' || SOLDE as r from ABC_CSFHST"));
-            Assert.Equal(new[] { "C001|1|60" }, TestData.Rows(db, "select NUMBER || '|' || TYPE || '|' || Sol_2022 as r from ABC_CSFGLB"));
+            Assert.Equal(new[] { "C001|02|50" }, TestData.Rows(db, "select NUMBER || '|' || BKY || '|' || SOLDE as r from ABC_CSFHST"));
+            Assert.Equal(new[] { "C001|1|50" }, TestData.Rows(db, "select NUMBER || '|' || TYPE || '|' || Sol_2022 as r from ABC_CSFGLB"));
             Assert.Equal(new[] { "01|05|600000|10|0|10|1", "02|01|600000|100|40|60|2", "02|02|400000|25|0|25|1" },
                 TestData.Rows(db, "select BKY || '|' || PRD || '|' || NUMBER || '|' || DEBIT || '|' || CREDIT || '|' || SOLDE || '|' || TLines as r from ABC_ACFMTH order by BKY, PRD"));
             Assert.Equal(new[] { "01|05|2|C009|600000|10|1", "02|01|2|C001|600000|60|2" },
@@ -68,10 +68,11 @@ namespace NorlaRex.Tests
             Assert.Equal(new[] { "NUMBER,Deb_2021,Cre_2021,Sol_2021,Deb_2022,Cre_2022,Sol_2022" },
                 TestData.Rows(db, "select group_concat(name, ',') as r from pragma_table_info('ABC_ACFGLB')"));
 
-            // Three years and no archive: year 1 is missing, so only the run of years 2 and 3 is used.
-            string gap = Path.Combine(TestData.Company(dir, "DEF", "DEF", 3, new List<string>(TestData.Years(3, 2020)) { "insert into \"<CODE>_ACF\" values ('400000', '3', 10, 0, 0, 0)" }.ToArray()), ADODB.Connection.FolderDatabase);
+            // Three years and no archive: year 1 is missing, so only the run of years 2 and 3 is used, both
+            // from the main folder: year 3 from the current-year columns, year 2 from the ones before.
+            string gap = Path.Combine(TestData.Company(dir, "DEF", "DEF", 3, new List<string>(TestData.Years(3, 2020)) { "insert into \"<CODE>_ACF\" values ('400000', '3', 10, 0, 4, 1)" }.ToArray()), ADODB.Connection.FolderDatabase);
             Assert.True(wb.WB_Compose_Hst(dir, "DEF", "DEF", 0, ref msg), msg);
-            Assert.Equal(new[] { "02", "03" }, TestData.Rows(gap, "select BKY as r from DEF_ACFHST order by BKY"));
+            Assert.Equal(new[] { "400000|02|10|0", "400000|03|14|1" }, TestData.Rows(gap, "select NUMBER || '|' || BKY || '|' || DEBIT || '|' || CREDIT as r from DEF_ACFHST order by BKY"));
 
             // One year only: the main folder holds it, with no year before.
             string single = Path.Combine(TestData.Company(dir, "GHI", "GHI", 1, new List<string>(TestData.Years(1, 2022)) { "insert into \"<CODE>_ACF\" values ('400000', '3', 10, 0, 0, 0)" }.ToArray()), ADODB.Connection.FolderDatabase);

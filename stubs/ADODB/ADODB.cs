@@ -1,7 +1,7 @@
 // Stand-in for ADO (ADODB) and its OLE DB providers: Advantage over a folder of DBF tables, Access
 // files through ACE and the SQL Server of SMART_WINBOOKS/ConnectString are Windows COM. It holds
 // only the members the code calls and runs the code's own SQL on SQLite through Mono.Data.Sqlite;
-// "SELECT [DISTINCT] TOP n" becomes "LIMIT n".
+// "SELECT [DISTINCT] TOP n" becomes "LIMIT n", and LEFT(text, n) is added as a function.
 //
 // Connection string: "key=value;...", keys case-insensitive; only Data Source is used. A folder (an
 // accounting company folder) maps to the SQLite file FolderDatabase inside it, which holds the
@@ -43,6 +43,24 @@ namespace ADODB
         }
 
         public CursorLocationEnum CursorLocation { get; set; }
+
+        static Connection()
+        {
+            SqliteFunction.RegisterFunction(typeof(Left));
+        }
+
+        /// <summary>
+        /// LEFT(text, n): the first n characters of text.
+        /// </summary>
+        [SqliteFunction(Name = "left", Arguments = 2, FuncType = FunctionType.Scalar)]
+        private class Left : SqliteFunction
+        {
+            public override object Invoke(object[] args)
+            {
+                string text = Convert.ToString(args[0]);
+                return args[0] is DBNull ? args[0] : text.Substring(0, Math.Min(Convert.ToInt32(args[1]), text.Length));
+            }
+        }
 
         /// <summary>
         /// Without a connection string, opens again the one of the first Open.
@@ -164,6 +182,8 @@ namespace ADODB
             }
 
             string sql = Options == (int)CommandTypeEnum.adCmdTable ? "select * from " + Source : (string)Source;
+            // LEFT is a join keyword to SQLite: quoted, it names the function.
+            sql = Regex.Replace(sql, @"\bleft\s*\(", "\"left\"(", RegexOptions.IgnoreCase);
             Match top = Regex.Match(sql, @"^\s*select\s+(distinct\s+)?top\s+(\d+)\s", RegexOptions.IgnoreCase);
             if (top.Success)
             {

@@ -521,7 +521,7 @@ namespace NorlaRex.Utilities.Utils
                             TheMask = "\"" + Wb_Hist.Arr_Dir_WB[i].WBCodeArch + "_ACF\"";
                             string TheWhere = "";
 
-                            if (i.Equals(BkyCpt))
+                            if (i.Equals(BkyCpt - 1))
                             {
                                 TheWhere = " Where  TYPE = '3' and not (TOTDEB1 =0 and TotDeb2 =0 and TotCre1=0 and TotCre2=0)";
                                 TheMask = "select iif (left(Number,1)<'6',TOTDEB1 + TotDeb2,TotDeb2) as TotDeb, iif (left(Number,1)<'6',TOTCre1 + TotCre2,TotCre2) as TotCre, Number from " + TheMask + TheWhere;
@@ -574,7 +574,7 @@ namespace NorlaRex.Utilities.Utils
                             TheMask = "\"" + Wb_Hist.Arr_Dir_WB[i].WBCodeArch + "_CSF\"";
 
 
-                            if (i.Equals(BkyCpt))
+                            if (i.Equals(BkyCpt - 1))
                             {
                                 TheWhere = " Where  TYPE < '3' and not (TOTDEB1 =0 and TotDeb2 =0 and TotCre1=0 and TotCre2=0)";
                                 TheMask = "select TotDeb2 as TotDeb, TotCre2 as TotCre, Number,Type from " + TheMask + TheWhere;
