@@ -189,7 +189,7 @@ namespace NorlaRex.Tests
             Assert.True(snp.Get_WinBooks_Params(Path.Combine(dir, "ABC"), "ABC", ref ana, ref csf, ref acf, ref groups, ref titles, ref dbk, ref msg), msg);
             Assert.Equal(",Ant.Zonana1 as [Projet]", ana);
             Assert.Equal(",csf.Zon3 as [Projet(Tiers)]", csf);
-            Assert.Equal("acf.ZonGen2 as [Region]", acf);
+            Assert.Equal(",acf.ZonGen2 as [Region]", acf);
             Assert.Equal(",Ant.Zonana1|,acf.ZonGen2|,csf.Zon3", groups);
             Assert.Equal("Projet|", titles);
             Assert.Equal("02", dbk);
@@ -299,7 +299,7 @@ namespace NorlaRex.Tests
             try
             {
                 Assert.True(Registre.SetRegValue(Registry.CurrentUser, key, "PathManager", script, ref msg));
-                snp.Manager_Authentify("", "CODE7", ref msg);
+                Assert.True(snp.Manager_Authentify("", "CODE7", ref msg));
                 Assert.Equal("CODE7", TestData.Marker(dir));
                 Assert.True(snp.Snapi_Manager("", "", "", "", "", "", "", ref msg));
                 Assert.Equal("", TestData.Marker(dir));

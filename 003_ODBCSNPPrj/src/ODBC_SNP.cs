@@ -457,7 +457,7 @@ namespace ODBC_SNP_Prj
 
                             if (!string.IsNullOrEmpty(GS_FlashRestrictTo))
                             {         // RestrictedTo,  username, username, username, 
-                                if ((GS_FlashRestrictTo + ",").IndexOf(FlashUser, StringComparison.OrdinalIgnoreCase) >= 0)
+                                if (!string.IsNullOrEmpty(FlashUser) && GS_FlashRestrictTo.Split(',').Any(u => u.Trim().Equals(FlashUser, StringComparison.OrdinalIgnoreCase)))
                                 {
                                     lenOK = true;
                                 }
@@ -484,8 +484,8 @@ namespace ODBC_SNP_Prj
                             {
                                 if (!string.IsNullOrEmpty(TheRec.Fields["Button_Title" + lngRes].Value.o()))
                                 {
-                                    extrSql = String.Format("{0}|{1}|{2}|{3}|{4}", (TheRec.Fields["TheSqlCode"].Value + lngRes).o(),
-                                        TheRec.Fields["Button_Title"].Value.o(),
+                                    extrSql = String.Format("{0}|{1}|{2}|{3}|{4}", TheRec.Fields["TheSqlCode"].Value.o(),
+                                        TheRec.Fields["Button_Title" + lngRes].Value.o(),
                                         TheRec.Fields["Icone"].Value.o(),
                                         TheRec.Fields["RequestType"].Value.o(),
                                         TheRec.Fields["Explicat"].Value.o());
@@ -975,7 +975,7 @@ namespace ODBC_SNP_Prj
                                             }
                                         }
                                     }
-                                    ZonAcfFld = String.Format("{0}acf.ZonGen{1}{2}", ZonAcfFld, TheNum, (!string.IsNullOrEmpty(ZonAcf[ZonCpt]) ? string.Format(" as [{0}]", ZonAcf[ZonCpt]) : string.Empty));
+                                    ZonAcfFld = String.Format("{0},acf.ZonGen{1}{2}", ZonAcfFld, TheNum, (!string.IsNullOrEmpty(ZonAcf[ZonCpt]) ? string.Format(" as [{0}]", ZonAcf[ZonCpt]) : string.Empty));
                                     DbaNum[1] = string.Format("{0},acf.ZonGen{1}", DbaNum[1], TheNum);
                                     break;
                                 }
@@ -1083,7 +1083,7 @@ namespace ODBC_SNP_Prj
                             }
 
                             Incida += 1; Zitm.Add(TheItem); Zdat.Add(TheDat);
-                            if (strCol != null) { strCol.Add(TheItem, TheDat); }
+                            if (strCol != null) { strCol[TheItem] = TheDat; }
                         }
                     }
                     while (SeString != -1);
@@ -1593,7 +1593,7 @@ namespace ODBC_SNP_Prj
                 Status = Status == 0 ? 1 : Status;
                 var exe = new Process();
                 exe.StartInfo.FileName = FilePath;
-                exe.StartInfo.WindowStyle = (ProcessWindowStyle)Status;
+                exe.StartInfo.WindowStyle = Status == 1 ? ProcessWindowStyle.Normal : (ProcessWindowStyle)Status;
                 exe.StartInfo.Verb = Oper;
                 if (!exe.Start())
                 { return false; }
@@ -1842,7 +1842,7 @@ namespace ODBC_SNP_Prj
             }
             catch (Exception exc)
             { BigRetMsg = exc.Message; return false; }
-            return false;
+            return true;
         }
 
         public bool Snapi_Manager(string PathMdb, string FlashUser, string FlashUserChk, string WBDossier, string WBDir, string LogiDossier, string LogiDir, ref string BigRetMsg)
