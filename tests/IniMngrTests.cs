@@ -90,6 +90,7 @@ namespace NorlaRex.Tests
             TestData.Sql("MIS.DB", "drop table MIS_Constant");
             Assert.False(constants.Init(ini.CNCSmartWB));
             Assert.Equal("key not found", constants.GetValue("Rate"));
+            Assert.Equal("<[Rate]> kept", constants.ReplaceConstant("<[Rate]> kept"));
         }
 
         [Fact]

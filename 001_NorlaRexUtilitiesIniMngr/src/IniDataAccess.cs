@@ -271,11 +271,11 @@ namespace NorlaRex.Utilities.IniMngr
 
             string tmp;
             IniReader IniR = new IniReader();
-            // If GREENCONFIG is not loaded, IniR is an empty reader and GetKeyList throws.
+            // If GREENCONFIG is not loaded or has no MAPPINGS, the text is only uppercased.
             Instance.GetIniReader("GREENCONFIG", out IniR);
             tmp = original;
             tmp = tmp.ToUpper();
-            foreach(string key in IniR.GetKeyList("MAPPINGS"))
+            foreach(string key in (IniR.GetSectionList() ?? new List<string>()).Contains("MAPPINGS") ? IniR.GetKeyList("MAPPINGS") : new List<string>())
             {
                 // Mappings apply one after another, so a later key can match text inserted by an
                 // earlier one.

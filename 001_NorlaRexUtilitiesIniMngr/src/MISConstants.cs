@@ -129,12 +129,13 @@ namespace NorlaRex.Utilities.IniMngr
         {
             string tmp;
 
-            // Loads the table lazily on first use; an empty table is retried on every call.
+            // Loads the table lazily on first use; an empty table is retried on every call. When
+            // it can't be loaded, the text comes back unchanged.
             if (ConstantList.Count().Equals(0))
             {
                 if (!Init(IniDataAccess.Instance.CNCSmartWB))
                 {
-                    return "test";
+                    return StringToScan;
                 }
             }
             
