@@ -78,6 +78,19 @@ namespace NorlaRex.Tests
             string single = Path.Combine(TestData.Company(dir, "GHI", "GHI", 1, new List<string>(TestData.Years(1, 2022)) { "insert into \"<CODE>_ACF\" values ('400000', '3', 10, 0, 0, 0)" }.ToArray()), ADODB.Connection.FolderDatabase);
             Assert.True(wb.WB_Compose_Hst(dir, "GHI", "GHI", 0, ref msg), msg);
             Assert.Equal(new[] { "400000|01|10" }, TestData.Rows(single, "select NUMBER || '|' || BKY || '|' || SOLDE as r from GHI_ACFHST"));
+
+            // A main folder without the DBK file of its last year gives no unbroken run of years.
+            string noDbk = Path.Combine(TestData.Company(dir, "MNO", "MNO", 1, new List<string>(TestData.Years(2, 2021)) { "insert into \"<CODE>_ACF\" values ('400000', '3', 10, 0, 0, 0)" }.ToArray()), ADODB.Connection.FolderDatabase);
+            Assert.True(wb.WB_Compose_Hst(dir, "MNO", "MNO", 0, ref msg), msg);
+            Assert.Equal(new[] { "0" }, TestData.Rows(noDbk, "select count(*) as r from MNO_ACFHST"));
+
+            // Labels with a dot in their last four characters, and an archive without a DBK file, which fills no year.
+            string dotted = Path.Combine(TestData.Company(dir, "JKL", "JKL", 2, new List<string>(TestData.Years(2, 2021)) { "update \"<CODE>_Param\" set Value = replace(Value, 'Ex.20', 'FY.') where ID like '%ShortLabel'",
+                "insert into \"<CODE>_ACF\" values ('400000', '3', 10, 0, 4, 0)", "insert into \"<CODE>_CSF\" values ('C001', '1', 10, 0, 5, 0)" }.ToArray()), ADODB.Connection.FolderDatabase);
+            File.Delete(Path.Combine(TestData.Company(dir, "JKL-X9", "JKL-X9", 1, "insert into \"<CODE>_ACF\" values ('400000', '3', 999, 0, 999, 0)"), "JKL-X9_DBK_01.dbf"));
+            Assert.True(wb.WB_Compose_Hst(dir, "JKL", "JKL", 0, ref msg), msg);
+            Assert.Equal(new[] { "400000|10|14" }, TestData.Rows(dotted, "select NUMBER || '|' || Deb_FY21 || '|' || Deb_FY22 as r from JKL_ACFGLB"));
+            Assert.Equal(new[] { "C001|5" }, TestData.Rows(dotted, "select NUMBER || '|' || Deb_FY22 as r from JKL_CSFGLB"));
         }
 
         [Fact]
@@ -166,7 +179,7 @@ namespace NorlaRex.Tests
         {
             string company = TestData.Company(dir, "ABC", "ABC", 1);
             string msg = "";
-            Assert.True(wb.SLBKY_Make_DBF(company, "ABC", false, ref msg));
+            Assert.False(wb.SLBKY_Make_DBF(company, "ABC", false, ref msg));
             Assert.NotEqual("", msg);
             Assert.Equal(new[] { "0" }, TestData.Rows(Path.Combine(company, ADODB.Connection.FolderDatabase), "select count(*) as r from sqlite_master where name = 'ABC_SLBKY'"));
         }

@@ -77,8 +77,8 @@ if (rvk == RegistryValueKind.Unknown) oKhey.SetValue(valueName, valeur); else oK
 }
 else
 {
-// CreateSubKey's returned handle is not kept, so the key is reopened writable below.
-rk.CreateSubKey(subKey);
+// CreateSubKey's handle is closed, and the key is reopened writable below.
+rk.CreateSubKey(subKey)?.Close();
 oKhey = rk.OpenSubKey(subKey, true);
 if (oKhey != null)
 {
@@ -99,10 +99,9 @@ if (oKhey != null)
 {
 oKhey.Close();
 }
-else
+else if (string.IsNullOrEmpty(bigRetMsg))
 {
-// Set whenever no key handle was held, including after a caught exception, so it replaces the
-// exception text in bigRetMsg.
+// Set when no key handle was held; the text of a caught exception is kept.
 bigRetMsg = string.Format("Key : {0} not Found", subKey);
 }
 }

@@ -159,7 +159,7 @@ namespace NorlaRex.Utilities.Utils
                     if (rs.RecordCount == 1)
                     {
                         numAdher = rs.Fields["Maximum"].Value;
-                        if (numAdher.GetType() == typeof(string) || numAdher == DBNull.Value)
+                        if (numAdher.GetType() == typeof(string) || (object)numAdher == DBNull.Value)
                         {
                             stNumAdher = StringEx.o(numAdher);
                             if (string.IsNullOrEmpty(stNumAdher))

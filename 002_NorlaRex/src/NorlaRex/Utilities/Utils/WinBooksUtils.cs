@@ -5,6 +5,7 @@ using Microsoft.CSharp;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Runtime.CompilerServices;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using NorlaRex.Utilities.Extended;
 using ADODB;
@@ -147,13 +148,13 @@ namespace NorlaRex.Utilities.Utils
 
                                 // The Perdate value is treated as back-to-back 8-character
                                 // ddMMyyyy dates. Characters 8–15 hold the start date and the last
-                                // 8 hold the end date. The text is rebuilt as dd/MM/yyyy, and
-                                // DateTime.Parse reads it in the current culture's date order.
-                                TheBegin = DateTime.Parse(SBky.Substring(8, 2) + "/" + SBky.Substring(10, 2) + "/" + SBky.Substring(12, 4));
+                                // 8 hold the end date. The text is rebuilt as dd/MM/yyyy and read
+                                // in that order whatever the current culture.
+                                TheBegin = DateTime.ParseExact(SBky.Substring(8, 2) + "/" + SBky.Substring(10, 2) + "/" + SBky.Substring(12, 4), "dd/MM/yyyy", CultureInfo.InvariantCulture);
                                 Info.RealYear = TheBegin.Year;
                                 Info.Begin = TheBegin;
 
-                                DateTime TheEnd = DateTime.Parse(SBky.Substring(SBky.Length - 8, 2) + "/" + SBky.Substring(SBky.Length - 6, 2) + "/" + SBky.Substring(SBky.Length - 4, 4));
+                                DateTime TheEnd = DateTime.ParseExact(SBky.Substring(SBky.Length - 8, 2) + "/" + SBky.Substring(SBky.Length - 6, 2) + "/" + SBky.Substring(SBky.Length - 4, 4), "dd/MM/yyyy", CultureInfo.InvariantCulture);
 
                                 Info.End = TheEnd;
                                 // Months are approximated as 30 days with integer division. 1
@@ -401,7 +402,10 @@ namespace NorlaRex.Utilities.Utils
                                 else
                                 {
                                     Wb_Hist.Arr_Dir_WB[TheIndex1] = new Arr_Dir_WB_Struc();
-                                    Wb_Hist.Arr_Dir_WB[TheIndex1 - 1] = new Arr_Dir_WB_Struc();
+                                    if (TheIndex1 > 0)
+                                    {
+                                        Wb_Hist.Arr_Dir_WB[TheIndex1 - 1] = new Arr_Dir_WB_Struc();
+                                    }
                                 }
                             }
                             else
@@ -435,6 +439,9 @@ namespace NorlaRex.Utilities.Utils
                             // gives "ABC-X1".
                             TheClient = WBCodeIn + "-" + obj[i].GetChildDirectory().Substring(WBCodeDir.Length + 1);
 
+                            // A fresh analysis, so an archive without a DBK file fills no slot
+                            // with the DBK number of the folder before it.
+                            DirWb = new Arr_Dir_WB_Struc();
 
                             if (WB_Analyse_Dir(TheDirWB, TheClient, MaxBky, ref DirWb, ref BigRetMsg))
                             {
@@ -722,6 +729,8 @@ namespace NorlaRex.Utilities.Utils
                         }
                         catch (Exception ex)
                         {
+                            BigRetMsg = ex.Message;
+                            return false;
                         }
 
 
@@ -855,9 +864,9 @@ namespace NorlaRex.Utilities.Utils
 
                                         recDst_AFG.Fields["NUMBER"].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Number;
 
-                                        recDst_AFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Credit;
-                                        recDst_AFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Debit;
-                                        recDst_AFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Solde;
+                                        recDst_AFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Credit;
+                                        recDst_AFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Debit;
+                                        recDst_AFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Solde;
 
                                         recDst_AFG.Update(System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                                     }
@@ -866,9 +875,9 @@ namespace NorlaRex.Utilities.Utils
                                 {
                                     // An account already added by a newer year keeps its row and
                                     // only gains this year's columns.
-                                    recDst_AFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Credit;
-                                    recDst_AFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Debit;
-                                    recDst_AFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Solde;
+                                    recDst_AFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Credit;
+                                    recDst_AFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Debit;
+                                    recDst_AFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Solde;
 
                                     recDst_AFG.Update(System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                                 }
@@ -904,9 +913,9 @@ namespace NorlaRex.Utilities.Utils
 
                                         recDst_SFG.Fields["NUMBER"].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Number;
 
-                                        recDst_SFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Credit;
-                                        recDst_SFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Debit;
-                                        recDst_SFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Solde;
+                                        recDst_SFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Credit;
+                                        recDst_SFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Debit;
+                                        recDst_SFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Solde;
                                         // TYPE is written only on insert, so it comes from the
                                         // newest year that holds the account.
                                         recDst_SFG.Fields["TYPE"].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Type;
@@ -916,9 +925,9 @@ namespace NorlaRex.Utilities.Utils
                                 }
                                 else
                                 {
-                                    recDst_SFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Credit;
-                                    recDst_SFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Debit;
-                                    recDst_SFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Solde;
+                                    recDst_SFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Credit;
+                                    recDst_SFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Debit;
+                                    recDst_SFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Solde;
 
                                     recDst_SFG.Update(System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                                 }
@@ -1251,8 +1260,7 @@ namespace NorlaRex.Utilities.Utils
 
         /// <summary>
         /// Rebuilds _SLBKY, one row per book year, and _SLPRD, with rows per period, from the Param
-        /// table. Errors are reported only through BigRetMsg; the method returns true in every
-        /// case.
+        /// table. An error while building gives false, with its message in BigRetMsg.
         /// </summary>
         public bool SLBKY_Make_DBF(string WBDirDossier, string WBCodeIn, bool Trace, ref string BigRetMsg)
         {
@@ -1318,7 +1326,7 @@ namespace NorlaRex.Utilities.Utils
                         p.Operation = "Creation Tables";
                         ADODBExecute(oConn, chsqlTable, ref RetMsg);
 
-                        ADODBExecute(oConn, "delete from  \"" + WBCodeIn + "_SLBKY\"", ref RetMsg);
+                        ADODBExecute(oConn, "delete from  \"" + WBCodeIn + "_SLPRD\"", ref RetMsg);
 
                         stSQLQuery = "\"" + WBCodeIn + "_SlBky\"";
 
@@ -1480,13 +1488,17 @@ namespace NorlaRex.Utilities.Utils
             }
             catch (Exception ex)
             {
+                if (oConn != null && oConn.State == (int)ObjectStateEnum.adStateOpen)
+                {
+                    oConn.Close();
+                }
                 rs = null;
                 oRecSet = null;
                 oConn = null;
 
                 BigRetMsg = ex.Message;
 
-                return true;
+                return false;
 
             }
 
