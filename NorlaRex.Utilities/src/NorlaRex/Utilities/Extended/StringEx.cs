@@ -53,11 +53,6 @@ namespace NorlaRex.Utilities.Extended
             return withEnd ? directory + Path.DirectorySeparatorChar : directory;
         }
 
-        public static string Remplace(this string source, string oldValue, string newValue)
-        {
-            return source.Replace(oldValue, newValue);
-        }
-
         public static bool isInteger(this string source)
         {
             int value;

@@ -46,10 +46,10 @@ namespace NorlaRex.Utilities.Utils
 
                 if (!string.IsNullOrEmpty(TheInitial_Catalog))
                 {
-                    chConnectString = chConnectString.Remplace("INITIAL_CATALOG", TheInitial_Catalog);
-                    chConnectString = chConnectString.Remplace("CODESOCWB", TheCptCode);
-                    UserWb = UserWb.Remplace("WBUSER", WbUser);
-                    UserWb = UserWb.Remplace("WBPSWD", WbPswd);
+                    chConnectString = chConnectString.Replace("INITIAL_CATALOG", TheInitial_Catalog);
+                    chConnectString = chConnectString.Replace("CODESOCWB", TheCptCode);
+                    UserWb = UserWb.Replace("WBUSER", WbUser);
+                    UserWb = UserWb.Replace("WBPSWD", WbPswd);
                 }
 
                 string gstrSQLConnection = chConnectString;
