@@ -84,7 +84,6 @@ namespace NorlaRex.Utilities.IniMngr
         {
             if (IniDatas.ContainsKey(fileKey))
             {
-                retobj = new IniReader();
                 retobj = IniDatas[fileKey];
                 return true;
             }
@@ -101,13 +100,12 @@ namespace NorlaRex.Utilities.IniMngr
             // use.
             if (IniDatas.ContainsKey("GREENCONFIG") == false && IniDatas.ContainsKey("WEBCONFIG") == false)
             {
-                string test = GreenConfig;
+                _ = GreenConfig;
             }
 
             if (IniDatas.ContainsKey(fileKey))
             {
-                IniReader IniR = new IniReader();
-                IniR = IniDatas[fileKey];
+                IniReader IniR = IniDatas[fileKey];
                 valeur = IniR.GetValue(section, key);
                 // Values of sections named with the CNC prefix pass through the mapping, which
                 // also uppercases them.
@@ -132,8 +130,7 @@ namespace NorlaRex.Utilities.IniMngr
         {
             if (IniDatas.ContainsKey(fileKey))
             {
-                IniReader IniR = new IniReader();
-                IniR = IniDatas[fileKey];
+                IniReader IniR = IniDatas[fileKey];
                 valeur = string.Empty;
                 bool first = true;
                 // GetKeyList throws if the section is missing.
@@ -178,7 +175,7 @@ namespace NorlaRex.Utilities.IniMngr
                 return valeur;
             }
             else
-                return "Erreur"; ;
+                return "Erreur";
         }
 
         private string GetGreenConfig()
@@ -198,7 +195,7 @@ namespace NorlaRex.Utilities.IniMngr
                     return valeur;
                 }
                 else
-                    return "Erreur"; ;
+                    return "Erreur";
             }
             else
                 return "No GreenWebIni in App.Config or Web.Config";
@@ -212,7 +209,7 @@ namespace NorlaRex.Utilities.IniMngr
         {
             if (IniDatas.Count == 0)
             {
-                string test = GreenConfig;
+                _ = GreenConfig;
             }
 
             if (IniDatas.Count != 0)
@@ -238,7 +235,7 @@ namespace NorlaRex.Utilities.IniMngr
         {
             if (IniDatas.Count == 0)
             {
-                string test = GreenConfig;
+                _ = GreenConfig;
             }
 
             if (IniDatas.Count != 0)
@@ -270,11 +267,10 @@ namespace NorlaRex.Utilities.IniMngr
             }
 
             string tmp;
-            IniReader IniR = new IniReader();
+            IniReader IniR;
             // If GREENCONFIG is not loaded or has no MAPPINGS, the text is only uppercased.
             Instance.GetIniReader("GREENCONFIG", out IniR);
-            tmp = original;
-            tmp = tmp.ToUpper();
+            tmp = original.ToUpper();
             foreach(string key in (IniR.GetSectionList() ?? new List<string>()).Contains("MAPPINGS") ? IniR.GetKeyList("MAPPINGS") : new List<string>())
             {
                 // Mappings apply one after another, so a later key can match text inserted by an

@@ -115,9 +115,7 @@ namespace NorlaRex.Utilities.IniMngr
         {
             if (ConstantList.ContainsKey(constantName + dossier))
             {
-                MISConstant mCst = new MISConstant();
-                mCst = ConstantList[constantName + dossier];
-                return mCst.Value;
+                return ConstantList[constantName + dossier].Value;
             }
             else
             {
@@ -131,7 +129,7 @@ namespace NorlaRex.Utilities.IniMngr
 
             // Loads the table lazily on first use; an empty table is retried on every call. When
             // it can't be loaded, the text comes back unchanged.
-            if (ConstantList.Count().Equals(0))
+            if (ConstantList.Count == 0)
             {
                 if (!Init(IniDataAccess.Instance.CNCSmartWB))
                 {
