@@ -16,7 +16,7 @@ using System.Reflection;
 namespace NorlaRex.Utilities.Utils
 {
     // Some method with C# application or C dll or VB dll
-                public class TheGlobal
+    public class TheGlobal
     {
 
 
@@ -25,7 +25,6 @@ namespace NorlaRex.Utilities.Utils
             Eview_Maker cs = new Eview_Maker();
 
             object nomCompiled = "YVDA";
-            string csCompiled = (string)nomCompiled;
             bool fCompiled = true;
             var ip = ConfigurationManager.AppSettings["GreenWebIni"];
             if (String.IsNullOrEmpty(ip))
@@ -190,7 +189,7 @@ namespace NorlaRex.Utilities.Utils
                                 for (int i = stNumAdher.Length - 1; i >= 0; i--)
                                 {
 
-                                    if (!Char.IsNumber(Convert.ToChar(stNumAdher[i])))
+                                    if (!Char.IsNumber(stNumAdher[i]))
                                     {
                                         if (i == stNumAdher.Length - 1)
                                         {

@@ -77,7 +77,7 @@ namespace NorlaRex.Utilities.Utils
                     if (!oRecSet.EOF)
                     {
                         SBky = string.Format("{0}", oRecSet.Fields["Value"].Value);
-                        SBky = SBky.ToString().Trim().Substring(4, 4);
+                        SBky = SBky.Trim().Substring(4, 4);
                         Cpt = Max(0, System.Convert.ToInt32(SBky) - 1);
                         BBKY = Max(0, System.Convert.ToInt32(SBky) - 1);
                     }
@@ -87,7 +87,7 @@ namespace NorlaRex.Utilities.Utils
 
                         oRecSet.Find("ID='BOOKYEARCOUNT'");
 
-                        BkyCount = System.Convert.ToInt32((((object)oRecSet.Fields["Value"].Value).ToString().Trim()));
+                        BkyCount = System.Convert.ToInt32(oRecSet.Fields["Value"].Value.ToString().Trim());
                         LoopBkyCount = BkyCount - 1;
 
                         // There is no MoveFirst before this Find, so the search starts at the
@@ -96,7 +96,7 @@ namespace NorlaRex.Utilities.Utils
 
                         if (!(oRecSet.EOF))
                         {
-                            SBky = ((object)oRecSet.Fields["Value"].Value).ToString().Trim().Substring(4, 4);
+                            SBky = oRecSet.Fields["Value"].Value.ToString().Trim().Substring(4, 4);
                             // This fallback applies when year 1 has no Perdate. It takes the year
                             // in the label, minus one, minus the year count, floored at zero. A
                             // label year of 2023 with 5 years gives 2017.
@@ -114,7 +114,7 @@ namespace NorlaRex.Utilities.Utils
 
                     if (!oRecSet.EOF)
                     {
-                        BkyCount = System.Convert.ToInt32((((object)oRecSet.Fields["Value"].Value).ToString().Trim()));
+                        BkyCount = System.Convert.ToInt32(oRecSet.Fields["Value"].Value.ToString().Trim());
                         // Sbky is the ref output; it differs from the local SBky only by case.
                         // With 5 years, Sbky is "04", ActBKY is "05" and DbkNum is the company
                         // code followed by "_DBK_05". With one year, both Sbky and ActBKY are
@@ -137,7 +137,7 @@ namespace NorlaRex.Utilities.Utils
 
                             if (!oRecSet.EOF)
                             {
-                                SBky = ((object)oRecSet.Fields["Value"].Value).ToString().Trim();
+                                SBky = oRecSet.Fields["Value"].Value.ToString().Trim();
                                 // These fields are set only when the year has a Perdate row. An
                                 // entry with default dates is still added otherwise, so PeriodCpt
                                 // gets one entry per year from 1 to BOOKYEARCOUNT.
@@ -160,7 +160,7 @@ namespace NorlaRex.Utilities.Utils
                                 // Months are approximated as 30 days with integer division. 1
                                 // January to 31 December of a non-leap year is 364 days, which
                                 // gives 12.
-                                Info.Duree = (int)(((TimeSpan)(TheEnd - TheBegin)).TotalDays) / 30;
+                                Info.Duree = (int)(TheEnd - TheBegin).TotalDays / 30;
 
                                 Info.Mois_Begin = TheBegin.Month;
                                 Info.Mois_End = TheEnd.Month;
@@ -192,7 +192,7 @@ namespace NorlaRex.Utilities.Utils
 
                             if (!oRecSet.EOF)
                             {
-                                SBky = ((object)oRecSet.Fields["Value"].Value).ToString().Trim();
+                                SBky = oRecSet.Fields["Value"].Value.ToString().Trim();
                                 Info.ShortLabel = SBky;
                             }
                             else
@@ -212,7 +212,7 @@ namespace NorlaRex.Utilities.Utils
 
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any failure returns false, including a missing BOOKYEARCOUNT row or a malformed
                 // date. PeriodCpt may then hold the years read so far.
@@ -362,24 +362,20 @@ namespace NorlaRex.Utilities.Utils
                             // supplies that year.
                             Wb_Hist.Arr_Dir_WB = new Arr_Dir_WB_Struc[BkyCpt];
 
-                            string TheSuffix2 = WBCodeDir;
-                            string TheDirWB2 = DirData + WBCodeDir;
-                            string gDbkcode2 = Wb_Hist.Dbk;
-
-                            if (WB_Analyse_Dir(TheDirWB2, WBCodeIn, MaxBky, ref DirWb, ref BigRetMsg, gDbkcode2))
+                            if (WB_Analyse_Dir(TheDir, WBCodeIn, MaxBky, ref DirWb, ref BigRetMsg, Wb_Hist.Dbk))
                             {
                                 int TheIndex1 = 0;
 
                                 // The main directory supplies the last year (ExCpt 2) and the year
                                 // before it (ExCpt 1), both read from the same files.
-                                if (DirWb.DbkNum.isInteger() && DirWb.DbkNum.Equals(gDbkcode2))
+                                if (DirWb.DbkNum.isInteger() && DirWb.DbkNum.Equals(Wb_Hist.Dbk))
                                 {
                                     TheIndex1 = int.Parse(DirWb.DbkNum) - 1;
                                     Wb_Hist.Arr_Dir_WB[TheIndex1] = new Arr_Dir_WB_Struc();
                                     Wb_Hist.Arr_Dir_WB[TheIndex1].Bky = PeriodCpt[TheIndex1].BOOKYear_Str;
                                     Wb_Hist.Arr_Dir_WB[TheIndex1].Bky_Short = PeriodCpt[TheIndex1].ShortLabel;
 
-                                    Wb_Hist.Arr_Dir_WB[TheIndex1].Dir = TheDirWB2;
+                                    Wb_Hist.Arr_Dir_WB[TheIndex1].Dir = TheDir;
                                     Wb_Hist.Arr_Dir_WB[TheIndex1].DbkNum = DirWb.DbkNum;
                                     Wb_Hist.Arr_Dir_WB[TheIndex1].WBCodeArch = WBCodeIn;
                                     Wb_Hist.Arr_Dir_WB[TheIndex1].ExCpt = 2;
@@ -390,7 +386,7 @@ namespace NorlaRex.Utilities.Utils
                                         Wb_Hist.Arr_Dir_WB[TheIndex1 - 1].Bky = PeriodCpt[TheIndex1 - 1].BOOKYear_Str;
                                         Wb_Hist.Arr_Dir_WB[TheIndex1 - 1].Bky_Short = PeriodCpt[TheIndex1 - 1].ShortLabel;
 
-                                        Wb_Hist.Arr_Dir_WB[TheIndex1 - 1].Dir = TheDirWB2;
+                                        Wb_Hist.Arr_Dir_WB[TheIndex1 - 1].Dir = TheDir;
                                         Wb_Hist.Arr_Dir_WB[TheIndex1 - 1].DbkNum = DirWb.DbkNum;
                                         Wb_Hist.Arr_Dir_WB[TheIndex1 - 1].WBCodeArch = WBCodeIn;
                                         Wb_Hist.Arr_Dir_WB[TheIndex1 - 1].ExCpt = 1;
@@ -506,12 +502,10 @@ namespace NorlaRex.Utilities.Utils
                         DbkOrigine = FirstData;
 
                         string TheMask = "";
-                        string ThePrd = "";
 
                         string TheConnect = "";
 
                         Recordset RecLoadCsf = new Recordset();
-                        Recordset RecLoadPrd = new Recordset();
 
                         // Years are read newest first. Each year reads from the directory and file
                         // prefix recorded in its slot.
@@ -967,9 +961,8 @@ namespace NorlaRex.Utilities.Utils
                                 // journal, are left out.
                                 TheRequest = TheRequest + " from \"" + Wb_Hist.Arr_Dir_WB[i].WBCodeArch + "_ACT\" Where Bookyear='" + TheBkyWB + "' and accountgl<>'' and dbkcode<>'REOPEN'";
                                 TheRequest = TheRequest + " GROUP BY bookyear, period,Accountgl;";
-                                string ConsolMonthly = TheRequest;
 
-                                if (Yvda_Make_DisconectRecset4(TheConnect, ConsolMonthly, ref RecLoadCsf, ref BigRetMsg, 0, 0, false))
+                                if (Yvda_Make_DisconectRecset4(TheConnect, TheRequest, ref RecLoadCsf, ref BigRetMsg, 0, 0, false))
                                 {
                                     while (!(RecLoadCsf.EOF))
                                     {
@@ -980,7 +973,7 @@ namespace NorlaRex.Utilities.Utils
                                         recDst_MTH.Fields["Prd"].Value = RecLoadCsf.Fields["Period"].Value;
                                         recDst_MTH.Fields["Debit"].Value = RecLoadCsf.Fields["Debit"].Value;
                                         recDst_MTH.Fields["Credit"].Value = RecLoadCsf.Fields["Credit"].Value;
-                                        recDst_MTH.Fields["Solde"].Value = System.Math.Round(double.Parse((RecLoadCsf.Fields["Debit"].Value).o()) - double.Parse((((object)RecLoadCsf.Fields["Credit"].Value).o())), 2);
+                                        recDst_MTH.Fields["Solde"].Value = System.Math.Round(double.Parse((RecLoadCsf.Fields["Debit"].Value).o()) - double.Parse((RecLoadCsf.Fields["Credit"].Value).o()), 2);
 
                                         recDst_MTH.Fields["TLines"].Value = RecLoadCsf.Fields["TLines"];
                                         recDst_MTH.Fields["BKY"].Value = Wb_Hist.Arr_Dir_WB[i].Bky;
@@ -1024,9 +1017,8 @@ namespace NorlaRex.Utilities.Utils
                                 // '3'.
                                 TheRequest = TheRequest + " from \"" + Wb_Hist.Arr_Dir_WB[i].WBCodeArch + "_ACT\" Where Bookyear='" + TheBkyWB + "' and accountgl>='6' and dbkcode<>'REOPEN' and not Accountrp is null and doctype='3'";
                                 TheRequest = TheRequest + " GROUP BY bookyear, period,DbkType,AccountRp,Accountgl;";
-                                string ConsolMonthly = TheRequest;
 
-                                if (Yvda_Make_DisconectRecset4(TheConnect, ConsolMonthly, ref RecLoadCsf, ref BigRetMsg, 0, 0, false))
+                                if (Yvda_Make_DisconectRecset4(TheConnect, TheRequest, ref RecLoadCsf, ref BigRetMsg, 0, 0, false))
                                 {
                                     while (!(RecLoadCsf.EOF))
                                     {
@@ -1304,7 +1296,7 @@ namespace NorlaRex.Utilities.Utils
                         oRecSet.Find("ID='BOOKYEARCOUNT'");
 
                         // A missing BOOKYEARCOUNT row throws here and ends the run.
-                        int BkyCount = int.Parse((((object)oRecSet.Fields["Value"].Value).o()));
+                        int BkyCount = int.Parse(oRecSet.Fields["Value"].Value.o());
 
                         oRecSet.MoveFirst();
 
@@ -1346,9 +1338,7 @@ namespace NorlaRex.Utilities.Utils
                                 // numbers, so the current culture plays no part. Characters 8–15
                                 // give the start and the last 8 the end.
                                 DateTime TheBegin = new DateTime(int.Parse(SBky.Substring(12, 4)), int.Parse(SBky.Substring(10, 2)), int.Parse(SBky.Substring(8, 2)));
-                                int TheRealBegin = TheBegin.Year;
                                 DateTime TheEnd = new DateTime(int.Parse(SBky.Substring(SBky.Length - 4, 4)), int.Parse(SBky.Substring(SBky.Length - 6, 2)), int.Parse(SBky.Substring(SBky.Length - 8, 2)));
-                                int TheDuree = (int)((TheEnd - TheBegin).TotalDays / 30);
 
                                 oRecSet.MoveFirst();
                                 oRecSet.Find(string.Format("ID='BOOKYEAR{0}.ShortLabel'", i));
@@ -1414,10 +1404,8 @@ namespace NorlaRex.Utilities.Utils
 
                             if (!oRecSet.EOF)
                             {
-                                string TheShortLabel = "";
                                 string SBky = (oRecSet.Fields["Value"].Value).o().Trim();
                                 DateTime TheBegin = new DateTime(int.Parse(SBky.Substring(12, 4)), int.Parse(SBky.Substring(10, 2)), int.Parse(SBky.Substring(8, 2)));
-                                int TheRealBegin = TheBegin.Year;
                                 DateTime TheEnd = new DateTime(int.Parse(SBky.Substring(SBky.Length - 4, 4)), int.Parse(SBky.Substring(SBky.Length - 6, 2)), int.Parse(SBky.Substring(SBky.Length - 8, 2)));
                                 int TheDuree = (SBky.Length - 16) / 8;
 
@@ -1430,7 +1418,7 @@ namespace NorlaRex.Utilities.Utils
                                     string TheCurday = SBky.Substring((j * 8), 2);
 
 
-                                    DateTime TheBeginPrd = new DateTime(int.Parse(SBky.Substring((j * 8 + 4), 4)), int.Parse(SBky.Substring((j * 8 + 2), 2)), int.Parse(SBky.Substring((j * 8), 2)));
+                                    DateTime TheBeginPrd = new DateTime(int.Parse(TheCurYear), int.Parse(TheCurMonth), int.Parse(TheCurday));
 
                                     rs.AddNew(System.Reflection.Missing.Value, System.Reflection.Missing.Value);
 
@@ -1515,7 +1503,7 @@ namespace NorlaRex.Utilities.Utils
 
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
