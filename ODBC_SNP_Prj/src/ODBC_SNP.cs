@@ -26,7 +26,6 @@ namespace ODBC_SNP_Prj
         private string pCnc_Dll = null;
         private ADODB.Recordset  pMyRecset;
         private string pErrorInfo;
-        private String ThePass;
 
 
         #endregion
@@ -1178,8 +1177,7 @@ namespace ODBC_SNP_Prj
                         if (File.Exists(Exe_Path))
                         {
                             string[] Ret;
-                            List<string> Ret1 = new List<string>();
-                            Ret1 = File.ReadAllLines(Exe_Path).ToList();
+                            List<string> Ret1 = File.ReadAllLines(Exe_Path).ToList();
                             Hst_Dossier = new string[Ret1.Count + 1, 3];
                             for (int i = 0; i < Ret1.Count; i++)
                             {
@@ -1220,8 +1218,7 @@ namespace ODBC_SNP_Prj
                         if (File.Exists(Exe_Path))
                         {
                             string[] Ret;
-                            List<string> Ret1 = new List<string>();
-                            Ret1 = File.ReadAllLines(Exe_Path).ToList();
+                            List<string> Ret1 = File.ReadAllLines(Exe_Path).ToList();
                             Hst_Dossier = new string[Ret1.Count + 1, 3];
                             for (int i = 0; i < Ret1.Count; i++)
                             {
