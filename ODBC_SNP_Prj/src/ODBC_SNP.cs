@@ -1691,7 +1691,7 @@ namespace ODBC_SNP_Prj
                 TheLogConn.Open(DbFn, "", "", -1);
                 string SqlStr = "Select * from Users where Snapi_User=True and Userlogin='" + SqlText(Login) + "'";
                 TheLogRec.Open(SqlStr, TheLogConn, ADODB.CursorTypeEnum.adOpenDynamic, ADODB.LockTypeEnum.adLockOptimistic, -1);
-                if (TheLogRec.State == 0)
+                if (TheLogRec.State == (int)ADODB.ObjectStateEnum.adStateClosed)
                 {
                     TheLogConn = null;
                     TheLogRec = null;
@@ -1732,7 +1732,7 @@ namespace ODBC_SNP_Prj
 
         bool CloseConn(ref ADODB.Connection conn)
         {
-            if (conn.State == 1)
+            if (conn.State == (int)ADODB.ObjectStateEnum.adStateOpen)
             {
                 conn.Close(); conn = null; return true;
             }
@@ -1741,7 +1741,7 @@ namespace ODBC_SNP_Prj
 
         bool CloseRecset(ref ADODB.Recordset recset)
         {
-            if (recset.State == 1) { recset.Close(); recset = null; return true; } else { return false; }
+            if (recset.State == (int)ADODB.ObjectStateEnum.adStateOpen) { recset.Close(); recset = null; return true; } else { return false; }
         }
 
         public bool Check_User_Tab(string PathMdb, string Login, string FlashUserChk, ref Boolean TabPlus, ref Boolean TabPro, ref Boolean TabLogi, ref Boolean TabFlash, ref string BigRetmsg)
@@ -1760,7 +1760,7 @@ namespace ODBC_SNP_Prj
                 acnc.Open(DbFn, "", "", -1);
                 TheLogRec.Open(string.Format("Select Password,Userlogin,TabPlus,TabPro,TabLogi,TabFlash,Snapi_User from Users where Snapi_User=True"), acnc, ADODB.CursorTypeEnum.adOpenStatic, ADODB.LockTypeEnum.adLockReadOnly, -1);
 
-                if (TheLogRec.State == 0)
+                if (TheLogRec.State == (int)ADODB.ObjectStateEnum.adStateClosed)
                 {
                     BigRetmsg = "No Controler";
                     TabPlus = true; TabPro = true; TabLogi = true; TabFlash = true;
