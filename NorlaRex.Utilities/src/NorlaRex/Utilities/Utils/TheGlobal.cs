@@ -26,16 +26,16 @@ namespace NorlaRex.Utilities.Utils
 
             object nomCompiled = "YVDA";
             bool fCompiled = true;
-            var ip = ConfigurationManager.AppSettings["GreenWebIni"];
-            if (String.IsNullOrEmpty(ip))
+            var iniPath = ConfigurationManager.AppSettings["GreenWebIni"];
+            if (String.IsNullOrEmpty(iniPath))
             {
-                ip = @"\\10.0.0.210\Snpdir_DP\Snpdir_DPBis\SnapShot\IniDir\Green_Web.ini";
+                iniPath = @"\\10.0.0.210\Snpdir_DP\Snpdir_DPBis\SnapShot\IniDir\Green_Web.ini";
             }
             bool qM = false;
             string crypteUrlBDD = null;
             bool crypteLecture = false;
 
-            if (cs.InitDllSRV(ref nomCompiled, ref fCompiled, ref ip, ref qM, ref crypteUrlBDD, ref crypteLecture))
+            if (cs.InitDllSRV(ref nomCompiled, ref fCompiled, ref iniPath, ref qM, ref crypteUrlBDD, ref crypteLecture))
             {
                 crypteUrlBDD = "klklk";
                 return cs.GetVerSionDll(ref crypteUrlBDD);
@@ -135,8 +135,8 @@ namespace NorlaRex.Utilities.Utils
         public bool GetNextCounterValue(string cnc, string table, string field, ref string NextValue, ref string BigRetMsg, int LengthPadding, string filter = null, string prefix = null)
         {
             bool Retour = false;
-            dynamic numAdher;
-            string stNumAdher = string.Empty;
+            dynamic maximum;
+            string stMaximum = string.Empty;
             string requete;
             string partieNum;
             if (string.IsNullOrEmpty(filter))
@@ -157,18 +157,18 @@ namespace NorlaRex.Utilities.Utils
                 {
                     if (rs.RecordCount == 1)
                     {
-                        numAdher = rs.Fields["Maximum"].Value;
-                        if (numAdher.GetType() == typeof(string) || (object)numAdher == DBNull.Value)
+                        maximum = rs.Fields["Maximum"].Value;
+                        if (maximum.GetType() == typeof(string) || (object)maximum == DBNull.Value)
                         {
-                            stNumAdher = StringEx.o(numAdher);
-                            if (string.IsNullOrEmpty(stNumAdher))
+                            stMaximum = StringEx.o(maximum);
+                            if (string.IsNullOrEmpty(stMaximum))
                             {
                                 requete = string.Format("{{0}}{{1:D{0}}}", LengthPadding);
-                                stNumAdher = string.Format(requete, prefix, 0);
+                                stMaximum = string.Format(requete, prefix, 0);
                             }
                             if (!string.IsNullOrEmpty(prefix))
                             {
-                                requete = stNumAdher.Substring(prefix.Length);
+                                requete = stMaximum.Substring(prefix.Length);
                                 
                                 int Inc = 0;
                                 if (Int32.TryParse(requete, out Inc))
@@ -186,21 +186,21 @@ namespace NorlaRex.Utilities.Utils
                             else
                             {
 
-                                for (int i = stNumAdher.Length - 1; i >= 0; i--)
+                                for (int i = stMaximum.Length - 1; i >= 0; i--)
                                 {
 
-                                    if (!Char.IsNumber(stNumAdher[i]))
+                                    if (!Char.IsNumber(stMaximum[i]))
                                     {
-                                        if (i == stNumAdher.Length - 1)
+                                        if (i == stMaximum.Length - 1)
                                         {
                                             BigRetMsg = "Last caract is not a number.";
                                             break;
                                         }
                                         else
                                         {
-                                            partieNum = stNumAdher.Substring(i + 1, stNumAdher.Length - i - 1);
-                                            prefix = stNumAdher.Substring(0, i + 1);
-                                            requete = string.Format("{{0}}{{1:D{0}}}", stNumAdher.Length - i - 1);
+                                            partieNum = stMaximum.Substring(i + 1, stMaximum.Length - i - 1);
+                                            prefix = stMaximum.Substring(0, i + 1);
+                                            requete = string.Format("{{0}}{{1:D{0}}}", stMaximum.Length - i - 1);
                                             NextValue = string.Format(requete, prefix, int.Parse(partieNum) + 1);
                                             Retour = true;
                                             break;
@@ -208,9 +208,9 @@ namespace NorlaRex.Utilities.Utils
                                     }
                                     if (i == 0)
                                     {
-                                        partieNum = stNumAdher;
+                                        partieNum = stMaximum;
                                         prefix = string.Empty;
-                                        requete = string.Format("{{0}}{{1:D{0}}}", stNumAdher.Length);
+                                        requete = string.Format("{{0}}{{1:D{0}}}", stMaximum.Length);
                                         NextValue = string.Format(requete, prefix, int.Parse(partieNum) + 1);
                                         Retour = true;
                                         break;

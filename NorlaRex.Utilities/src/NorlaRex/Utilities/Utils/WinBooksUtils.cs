@@ -39,7 +39,7 @@ namespace NorlaRex.Utilities.Utils
                 DirToWB = DirToWB.Check_End_Directory(false);
                 string TheInitial_Catalog = DirToWB;
                 string UserWb = "";
-                string SBky = "";
+                string ParamValue = "";
                 int Cpt = 0;
                 int BkyCount = 0;
                 int LoopBkyCount = 0;
@@ -76,10 +76,10 @@ namespace NorlaRex.Utilities.Utils
 
                     if (!oRecSet.EOF)
                     {
-                        SBky = string.Format("{0}", oRecSet.Fields["Value"].Value);
-                        SBky = SBky.Trim().Substring(4, 4);
-                        Cpt = Max(0, System.Convert.ToInt32(SBky) - 1);
-                        BBKY = Max(0, System.Convert.ToInt32(SBky) - 1);
+                        ParamValue = string.Format("{0}", oRecSet.Fields["Value"].Value);
+                        ParamValue = ParamValue.Trim().Substring(4, 4);
+                        Cpt = Max(0, System.Convert.ToInt32(ParamValue) - 1);
+                        BBKY = Max(0, System.Convert.ToInt32(ParamValue) - 1);
                     }
                     else
                     {
@@ -96,11 +96,11 @@ namespace NorlaRex.Utilities.Utils
 
                         if (!(oRecSet.EOF))
                         {
-                            SBky = oRecSet.Fields["Value"].Value.ToString().Trim().Substring(4, 4);
+                            ParamValue = oRecSet.Fields["Value"].Value.ToString().Trim().Substring(4, 4);
                             // This fallback applies when year 1 has no Perdate. It takes the year
                             // in the label, minus one, minus the year count, floored at zero. A
                             // label year of 2023 with 5 years gives 2017.
-                            Cpt = Max(0, System.Convert.ToInt32(SBky) - 1 - BkyCount);
+                            Cpt = Max(0, System.Convert.ToInt32(ParamValue) - 1 - BkyCount);
                             BBKY = Max(0, Cpt);
                         }
                     }
@@ -115,7 +115,6 @@ namespace NorlaRex.Utilities.Utils
                     if (!oRecSet.EOF)
                     {
                         BkyCount = System.Convert.ToInt32(oRecSet.Fields["Value"].Value.ToString().Trim());
-                        // Sbky is the ref output; it differs from the local SBky only by case.
                         // With 5 years, Sbky is "04", ActBKY is "05" and DbkNum is the company
                         // code followed by "_DBK_05". With one year, both Sbky and ActBKY are
                         // "01".
@@ -137,7 +136,7 @@ namespace NorlaRex.Utilities.Utils
 
                             if (!oRecSet.EOF)
                             {
-                                SBky = oRecSet.Fields["Value"].Value.ToString().Trim();
+                                ParamValue = oRecSet.Fields["Value"].Value.ToString().Trim();
                                 // These fields are set only when the year has a Perdate row. An
                                 // entry with default dates is still added otherwise, so PeriodCpt
                                 // gets one entry per year from 1 to BOOKYEARCOUNT.
@@ -150,11 +149,11 @@ namespace NorlaRex.Utilities.Utils
                                 // ddMMyyyy dates. Characters 8–15 hold the start date and the last
                                 // 8 hold the end date. The text is rebuilt as dd/MM/yyyy and read
                                 // in that order whatever the current culture.
-                                TheBegin = DateTime.ParseExact(SBky.Substring(8, 2) + "/" + SBky.Substring(10, 2) + "/" + SBky.Substring(12, 4), "dd/MM/yyyy", CultureInfo.InvariantCulture);
+                                TheBegin = DateTime.ParseExact(ParamValue.Substring(8, 2) + "/" + ParamValue.Substring(10, 2) + "/" + ParamValue.Substring(12, 4), "dd/MM/yyyy", CultureInfo.InvariantCulture);
                                 Info.RealYear = TheBegin.Year;
                                 Info.Begin = TheBegin;
 
-                                DateTime TheEnd = DateTime.ParseExact(SBky.Substring(SBky.Length - 8, 2) + "/" + SBky.Substring(SBky.Length - 6, 2) + "/" + SBky.Substring(SBky.Length - 4, 4), "dd/MM/yyyy", CultureInfo.InvariantCulture);
+                                DateTime TheEnd = DateTime.ParseExact(ParamValue.Substring(ParamValue.Length - 8, 2) + "/" + ParamValue.Substring(ParamValue.Length - 6, 2) + "/" + ParamValue.Substring(ParamValue.Length - 4, 4), "dd/MM/yyyy", CultureInfo.InvariantCulture);
 
                                 Info.End = TheEnd;
                                 // Months are approximated as 30 days with integer division. 1
@@ -171,8 +170,8 @@ namespace NorlaRex.Utilities.Utils
                                 // gives GapPrd 1; 4 periods give 3. A value with only two dates
                                 // makes the divisor zero, and the exception ends the method with
                                 // false.
-                                Info.GapPrd = Info.Duree / (((SBky.Length - 16) / 8));
-                                Info.DureePrd = ((SBky.Length - 16) / 8);
+                                Info.GapPrd = Info.Duree / (((ParamValue.Length - 16) / 8));
+                                Info.DureePrd = ((ParamValue.Length - 16) / 8);
 
                                 // A year starting 1 January that spans 12 months in 12 periods is
                                 // flagged IsAn. The same year in 4 periods is flagged IsTrim. Any
@@ -192,8 +191,8 @@ namespace NorlaRex.Utilities.Utils
 
                             if (!oRecSet.EOF)
                             {
-                                SBky = oRecSet.Fields["Value"].Value.ToString().Trim();
-                                Info.ShortLabel = SBky;
+                                ParamValue = oRecSet.Fields["Value"].Value.ToString().Trim();
+                                Info.ShortLabel = ParamValue;
                             }
                             else
                             {
@@ -331,7 +330,7 @@ namespace NorlaRex.Utilities.Utils
                         int BkyCpt;
                         int TheIndex;
                         string TheClient;
-                        string TheSuffix;
+                        string ThePattern;
 
                         string gSbky = "";
                         string gActbky = "";
@@ -421,19 +420,19 @@ namespace NorlaRex.Utilities.Utils
 
                         // Archive directories sit beside the main one and are named WBCodeDir, a
                         // dash, and a suffix.
-                        TheSuffix = WBCodeDir + "-*";
+                        ThePattern = WBCodeDir + "-*";
 
-                        string[] obj = Directory.GetDirectories(DirData, TheSuffix, SearchOption.TopDirectoryOnly);
+                        string[] ArchiveDirs = Directory.GetDirectories(DirData, ThePattern, SearchOption.TopDirectoryOnly);
 
 
-                        for (int i = 0; i < obj.Length; i++)
+                        for (int i = 0; i < ArchiveDirs.Length; i++)
                         {
 
-                            TheDirWB = DirData + obj[i].GetChildDirectory();
+                            TheDirWB = DirData + ArchiveDirs[i].GetChildDirectory();
                             // The archive's file prefix is the company code, a dash and that
                             // suffix. With WBCodeDir and WBCodeIn both "ABC", directory "ABC-X1"
                             // gives "ABC-X1".
-                            TheClient = WBCodeIn + "-" + obj[i].GetChildDirectory().Substring(WBCodeDir.Length + 1);
+                            TheClient = WBCodeIn + "-" + ArchiveDirs[i].GetChildDirectory().Substring(WBCodeDir.Length + 1);
 
                             // A fresh analysis, so an archive without a DBK file fills no slot
                             // with the DBK number of the folder before it.
@@ -501,11 +500,11 @@ namespace NorlaRex.Utilities.Utils
 
                         DbkOrigine = FirstData;
 
-                        string TheMask = "";
+                        string TheQuery = "";
 
                         string TheConnect = "";
 
-                        Recordset RecLoadCsf = new Recordset();
+                        Recordset RecLoad = new Recordset();
 
                         // Years are read newest first. Each year reads from the directory and file
                         // prefix recorded in its slot.
@@ -519,45 +518,45 @@ namespace NorlaRex.Utilities.Utils
 
 
 
-                            TheMask = "\"" + Wb_Hist.Arr_Dir_WB[i].WBCodeArch + "_ACF\"";
+                            TheQuery = "\"" + Wb_Hist.Arr_Dir_WB[i].WBCodeArch + "_ACF\"";
                             string TheWhere = "";
 
                             if (i.Equals(BkyCpt - 1))
                             {
                                 TheWhere = " Where  TYPE = '3' and not (TOTDEB1 =0 and TotDeb2 =0 and TotCre1=0 and TotCre2=0)";
-                                TheMask = "select iif (left(Number,1)<'6',TOTDEB1 + TotDeb2,TotDeb2) as TotDeb, iif (left(Number,1)<'6',TOTCre1 + TotCre2,TotCre2) as TotCre, Number from " + TheMask + TheWhere;
+                                TheQuery = "select iif (left(Number,1)<'6',TOTDEB1 + TotDeb2,TotDeb2) as TotDeb, iif (left(Number,1)<'6',TOTCre1 + TotCre2,TotCre2) as TotCre, Number from " + TheQuery + TheWhere;
                             }
                             else
                             {
                                 // Only TYPE '3' rows are kept, and a row is dropped when both
                                 // TOTDEB1 and TotCre1 are zero.
                                 TheWhere = " Where  TYPE = '3' and not (TOTDEB1=0 and TotCre1=0)";
-                                TheMask = "select TOTDEB1 as TotDeb, TOTCre1 as TotCre, Number from " + TheMask + TheWhere;
+                                TheQuery = "select TOTDEB1 as TotDeb, TOTCre1 as TotCre, Number from " + TheQuery + TheWhere;
                             }
 
 
-                            if (Yvda_Make_DisconectRecset4(TheConnect, TheMask, ref RecLoadCsf, ref BigRetMsg, 0, 0, false))
+                            if (Yvda_Make_DisconectRecset4(TheConnect, TheQuery, ref RecLoad, ref BigRetMsg, 0, 0, false))
 
                             {
                                 // RecordCount is exact here because the helper uses a client-side
                                 // cursor.
-                                Wb_Hist.Arr_Dir_WB[i].Arr_Acf = new Arr_Acf_Struc[RecLoadCsf.RecordCount];
+                                Wb_Hist.Arr_Dir_WB[i].Arr_Acf = new Arr_Acf_Struc[RecLoad.RecordCount];
 
                                 Int32 ToArr = -1;
 
-                                while (!RecLoadCsf.EOF)
+                                while (!RecLoad.EOF)
                                 {
                                     ToArr = ToArr + 1;
 
                                     Wb_Hist.Arr_Dir_WB[i].Arr_Acf[ToArr] = new Arr_Acf_Struc();
-                                    Wb_Hist.Arr_Dir_WB[i].Arr_Acf[ToArr].Number = (RecLoadCsf.Fields["Number"].Value).o();
-                                    Wb_Hist.Arr_Dir_WB[i].Arr_Acf[ToArr].Debit = double.Parse((RecLoadCsf.Fields["TotDeb"].Value).o());
-                                    Wb_Hist.Arr_Dir_WB[i].Arr_Acf[ToArr].Credit = double.Parse((RecLoadCsf.Fields["TotCre"].Value).o());
+                                    Wb_Hist.Arr_Dir_WB[i].Arr_Acf[ToArr].Number = (RecLoad.Fields["Number"].Value).o();
+                                    Wb_Hist.Arr_Dir_WB[i].Arr_Acf[ToArr].Debit = double.Parse((RecLoad.Fields["TotDeb"].Value).o());
+                                    Wb_Hist.Arr_Dir_WB[i].Arr_Acf[ToArr].Credit = double.Parse((RecLoad.Fields["TotCre"].Value).o());
                                     // The balance is debit minus credit, rounded to cents:
                                     // 1200.456 - 200.1 gives 1000.36.
                                     Wb_Hist.Arr_Dir_WB[i].Arr_Acf[ToArr].Solde = System.Math.Round(Wb_Hist.Arr_Dir_WB[i].Arr_Acf[ToArr].Debit - Wb_Hist.Arr_Dir_WB[i].Arr_Acf[ToArr].Credit, 2);
 
-                                    RecLoadCsf.MoveNext();
+                                    RecLoad.MoveNext();
 
                                 }
                             }
@@ -572,42 +571,42 @@ namespace NorlaRex.Utilities.Utils
 
 
                             //' Now CSF
-                            TheMask = "\"" + Wb_Hist.Arr_Dir_WB[i].WBCodeArch + "_CSF\"";
+                            TheQuery = "\"" + Wb_Hist.Arr_Dir_WB[i].WBCodeArch + "_CSF\"";
 
 
                             if (i.Equals(BkyCpt - 1))
                             {
                                 TheWhere = " Where  TYPE < '3' and not (TOTDEB1 =0 and TotDeb2 =0 and TotCre1=0 and TotCre2=0)";
-                                TheMask = "select TotDeb2 as TotDeb, TotCre2 as TotCre, Number,Type from " + TheMask + TheWhere;
+                                TheQuery = "select TotDeb2 as TotDeb, TotCre2 as TotCre, Number,Type from " + TheQuery + TheWhere;
                             }
                             else
                             {
                                 // TYPE is compared as text, so this keeps the rows whose type
                                 // sorts below '3'.
                                 TheWhere = " Where  TYPE < '3' and not (TOTDEB1=0 and TotCre1=0)";
-                                TheMask = "select TOTDEB1 as TotDeb, TOTCre1 as TotCre, Number,Type from " + TheMask + TheWhere;
+                                TheQuery = "select TOTDEB1 as TotDeb, TOTCre1 as TotCre, Number,Type from " + TheQuery + TheWhere;
                             }
 
-                            if (Yvda_Make_DisconectRecset4(TheConnect, TheMask, ref RecLoadCsf, ref BigRetMsg, 0, 0, false))
+                            if (Yvda_Make_DisconectRecset4(TheConnect, TheQuery, ref RecLoad, ref BigRetMsg, 0, 0, false))
 
                             {
-                                Wb_Hist.Arr_Dir_WB[i].Arr_Csf = new Arr_Csf_Struc[RecLoadCsf.RecordCount];
+                                Wb_Hist.Arr_Dir_WB[i].Arr_Csf = new Arr_Csf_Struc[RecLoad.RecordCount];
 
                                 Int32 ToArr = -1;
 
-                                while (!(RecLoadCsf.EOF))
+                                while (!(RecLoad.EOF))
                                 {
                                     ToArr = ToArr + 1;
 
                                     Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr] = new Arr_Csf_Struc();
-                                    Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr].Number = (RecLoadCsf.Fields["Number"].Value).o();
-                                    Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr].Debit = double.Parse((RecLoadCsf.Fields["TotDeb"].Value).o());
-                                    Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr].Credit = double.Parse((RecLoadCsf.Fields["TotCre"].Value).o());
+                                    Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr].Number = (RecLoad.Fields["Number"].Value).o();
+                                    Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr].Debit = double.Parse((RecLoad.Fields["TotDeb"].Value).o());
+                                    Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr].Credit = double.Parse((RecLoad.Fields["TotCre"].Value).o());
                                     // TYPE is kept so the consolidated CSF table can store it.
-                                    Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr].Type = (RecLoadCsf.Fields["Type"].Value).o();
+                                    Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr].Type = (RecLoad.Fields["Type"].Value).o();
                                     Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr].Solde = System.Math.Round(Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr].Debit - Wb_Hist.Arr_Dir_WB[i].Arr_Csf[ToArr].Credit, 2);
 
-                                    RecLoadCsf.MoveNext();
+                                    RecLoad.MoveNext();
 
                                 }
                             }
@@ -679,20 +678,20 @@ namespace NorlaRex.Utilities.Utils
 
                                     p.Operation = "Consolidate " + Wb_Hist.Arr_Dir_WB[i].Bky_Short;
 
-                                    string chKeep = Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(" ", "");
+                                    string ColSuffix = Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(" ", "");
 
                                     // The suffix is the label with dots removed, cut to its last
                                     // four characters: "Ex.2021" gives Deb_2021, Cre_2021 and
                                     // Sol_2021. Suffixes must differ between the selected years,
                                     // since each becomes a column name.
-                                    chKeep = Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "");
+                                    ColSuffix = Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "");
 
-                                    chKeep = chKeep.Right(4);
+                                    ColSuffix = ColSuffix.Right(4);
                                     stSQLQuery = stSQLQuery + " , ";
 
-                                    stSQLQuery = stSQLQuery + "Deb_" + chKeep + " Numeric( 17 ,3 )";
-                                    stSQLQuery = stSQLQuery + " , Cre_" + chKeep + " Numeric( 17 ,3 )";
-                                    stSQLQuery = stSQLQuery + " , Sol_" + chKeep + " Numeric( 17 ,3 )";
+                                    stSQLQuery = stSQLQuery + "Deb_" + ColSuffix + " Numeric( 17 ,3 )";
+                                    stSQLQuery = stSQLQuery + " , Cre_" + ColSuffix + " Numeric( 17 ,3 )";
+                                    stSQLQuery = stSQLQuery + " , Sol_" + ColSuffix + " Numeric( 17 ,3 )";
                                 }
                             }
                             else
@@ -702,13 +701,13 @@ namespace NorlaRex.Utilities.Utils
 
                                     p.Operation = "Consolidate " + Wb_Hist.Arr_Dir_WB[i].Bky_Short;
 
-                                    string chKeep = Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(" ", "");
-                                    chKeep = Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "");
-                                    chKeep = chKeep.Right(4);
+                                    string ColSuffix = Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(" ", "");
+                                    ColSuffix = Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "");
+                                    ColSuffix = ColSuffix.Right(4);
                                     stSQLQuery = stSQLQuery + " , ";
-                                    stSQLQuery = stSQLQuery + "Deb_" + chKeep + " Numeric( 17 ,3 )";
-                                    stSQLQuery = stSQLQuery + " , Cre_" + chKeep + " Numeric( 17 ,3 )";
-                                    stSQLQuery = stSQLQuery + " , Sol_" + chKeep + " Numeric( 17 ,3 )";
+                                    stSQLQuery = stSQLQuery + "Deb_" + ColSuffix + " Numeric( 17 ,3 )";
+                                    stSQLQuery = stSQLQuery + " , Cre_" + ColSuffix + " Numeric( 17 ,3 )";
+                                    stSQLQuery = stSQLQuery + " , Sol_" + ColSuffix + " Numeric( 17 ,3 )";
 
                                 }
                             }
@@ -962,27 +961,27 @@ namespace NorlaRex.Utilities.Utils
                                 TheRequest = TheRequest + " from \"" + Wb_Hist.Arr_Dir_WB[i].WBCodeArch + "_ACT\" Where Bookyear='" + TheBkyWB + "' and accountgl<>'' and dbkcode<>'REOPEN'";
                                 TheRequest = TheRequest + " GROUP BY bookyear, period,Accountgl;";
 
-                                if (Yvda_Make_DisconectRecset4(TheConnect, TheRequest, ref RecLoadCsf, ref BigRetMsg, 0, 0, false))
+                                if (Yvda_Make_DisconectRecset4(TheConnect, TheRequest, ref RecLoad, ref BigRetMsg, 0, 0, false))
                                 {
-                                    while (!(RecLoadCsf.EOF))
+                                    while (!(RecLoad.EOF))
                                     {
                                         recDst_MTH.AddNew(System.Reflection.Missing.Value, System.Reflection.Missing.Value);
 
-                                        recDst_MTH.Fields["Number"].Value = RecLoadCsf.Fields["Number"].Value;
+                                        recDst_MTH.Fields["Number"].Value = RecLoad.Fields["Number"].Value;
 
-                                        recDst_MTH.Fields["Prd"].Value = RecLoadCsf.Fields["Period"].Value;
-                                        recDst_MTH.Fields["Debit"].Value = RecLoadCsf.Fields["Debit"].Value;
-                                        recDst_MTH.Fields["Credit"].Value = RecLoadCsf.Fields["Credit"].Value;
-                                        recDst_MTH.Fields["Solde"].Value = System.Math.Round(double.Parse((RecLoadCsf.Fields["Debit"].Value).o()) - double.Parse((RecLoadCsf.Fields["Credit"].Value).o()), 2);
+                                        recDst_MTH.Fields["Prd"].Value = RecLoad.Fields["Period"].Value;
+                                        recDst_MTH.Fields["Debit"].Value = RecLoad.Fields["Debit"].Value;
+                                        recDst_MTH.Fields["Credit"].Value = RecLoad.Fields["Credit"].Value;
+                                        recDst_MTH.Fields["Solde"].Value = System.Math.Round(double.Parse((RecLoad.Fields["Debit"].Value).o()) - double.Parse((RecLoad.Fields["Credit"].Value).o()), 2);
 
-                                        recDst_MTH.Fields["TLines"].Value = RecLoadCsf.Fields["TLines"];
+                                        recDst_MTH.Fields["TLines"].Value = RecLoad.Fields["TLines"];
                                         recDst_MTH.Fields["BKY"].Value = Wb_Hist.Arr_Dir_WB[i].Bky;
                                         recDst_MTH.Fields["BKYSHORT"].Value = Wb_Hist.Arr_Dir_WB[i].Bky_Short;
 
 
 
                                         recDst_MTH.Update(System.Reflection.Missing.Value, System.Reflection.Missing.Value);
-                                        RecLoadCsf.MoveNext();
+                                        RecLoad.MoveNext();
 
                                     }
                                 }
@@ -1018,31 +1017,31 @@ namespace NorlaRex.Utilities.Utils
                                 TheRequest = TheRequest + " from \"" + Wb_Hist.Arr_Dir_WB[i].WBCodeArch + "_ACT\" Where Bookyear='" + TheBkyWB + "' and accountgl>='6' and dbkcode<>'REOPEN' and not Accountrp is null and doctype='3'";
                                 TheRequest = TheRequest + " GROUP BY bookyear, period,DbkType,AccountRp,Accountgl;";
 
-                                if (Yvda_Make_DisconectRecset4(TheConnect, TheRequest, ref RecLoadCsf, ref BigRetMsg, 0, 0, false))
+                                if (Yvda_Make_DisconectRecset4(TheConnect, TheRequest, ref RecLoad, ref BigRetMsg, 0, 0, false))
                                 {
-                                    while (!(RecLoadCsf.EOF))
+                                    while (!(RecLoad.EOF))
                                     {
                                         recDst_PanL.AddNew(System.Reflection.Missing.Value, System.Reflection.Missing.Value);
 
-                                        recDst_PanL.Fields["Third_Code"].Value = RecLoadCsf.Fields["accountRp"].Value;
+                                        recDst_PanL.Fields["Third_Code"].Value = RecLoad.Fields["accountRp"].Value;
                                         // DbkType values below 3 give "2" and all others give "1".
                                         // A non-numeric value throws and ends the method.
-                                        recDst_PanL.Fields["TType"].Value = int.Parse((RecLoadCsf.Fields["DbkType"].Value).o()) < 3 ? "2" : "1"; // Achat 1 Vente
+                                        recDst_PanL.Fields["TType"].Value = int.Parse((RecLoad.Fields["DbkType"].Value).o()) < 3 ? "2" : "1"; // Achat 1 Vente
 
-                                        recDst_PanL.Fields["Account"].Value = RecLoadCsf.Fields["AccountGl"].Value;
-                                        recDst_PanL.Fields["Prd"].Value = RecLoadCsf.Fields["Period"].Value;
-                                        recDst_PanL.Fields["Debit"].Value = RecLoadCsf.Fields["Debit"].Value;
-                                        recDst_PanL.Fields["Credit"].Value = RecLoadCsf.Fields["Credit"].Value;
-                                        recDst_PanL.Fields["Solde"].Value = System.Math.Round(double.Parse((RecLoadCsf.Fields["Debit"].Value).o()) - double.Parse((RecLoadCsf.Fields["Credit"].Value).o()), 2);
+                                        recDst_PanL.Fields["Account"].Value = RecLoad.Fields["AccountGl"].Value;
+                                        recDst_PanL.Fields["Prd"].Value = RecLoad.Fields["Period"].Value;
+                                        recDst_PanL.Fields["Debit"].Value = RecLoad.Fields["Debit"].Value;
+                                        recDst_PanL.Fields["Credit"].Value = RecLoad.Fields["Credit"].Value;
+                                        recDst_PanL.Fields["Solde"].Value = System.Math.Round(double.Parse((RecLoad.Fields["Debit"].Value).o()) - double.Parse((RecLoad.Fields["Credit"].Value).o()), 2);
 
-                                        recDst_PanL.Fields["TLines"].Value = RecLoadCsf.Fields["TLines"];
+                                        recDst_PanL.Fields["TLines"].Value = RecLoad.Fields["TLines"];
                                         recDst_PanL.Fields["BKY"].Value = Wb_Hist.Arr_Dir_WB[i].Bky;
                                         recDst_PanL.Fields["BKYSHORT"].Value = Wb_Hist.Arr_Dir_WB[i].Bky_Short;
 
 
 
                                         recDst_PanL.Update(System.Reflection.Missing.Value, System.Reflection.Missing.Value);
-                                        RecLoadCsf.MoveNext();
+                                        RecLoad.MoveNext();
 
                                     }
                                 }
@@ -1128,19 +1127,19 @@ namespace NorlaRex.Utilities.Utils
                 // separator and the file name.
                 string mask = Path.Combine(DirIn, WBCodeIn);
 
-                string[] obj = Directory.GetFiles(DirIn, WBCodeIn + "_*.dbf", SearchOption.TopDirectoryOnly);
+                string[] Files = Directory.GetFiles(DirIn, WBCodeIn + "_*.dbf", SearchOption.TopDirectoryOnly);
 
 
-                if (obj.Length > 0)
+                if (Files.Length > 0)
                 {
 
-                    for (int i = 0; i < obj.Length; i++)
+                    for (int i = 0; i < Files.Length; i++)
                     {
-                        if (obj[i].Equals(mask + "_CSF.DBF", StringComparison.OrdinalIgnoreCase))
+                        if (Files[i].Equals(mask + "_CSF.DBF", StringComparison.OrdinalIgnoreCase))
                         {
                             CSFFound = true;
                         }
-                        else if (obj[i].Equals(mask + "_ACF.DBF", StringComparison.OrdinalIgnoreCase))
+                        else if (Files[i].Equals(mask + "_ACF.DBF", StringComparison.OrdinalIgnoreCase))
                         {
                             ACFFound = true;
                         }
@@ -1151,7 +1150,7 @@ namespace NorlaRex.Utilities.Utils
                                 // Without ForcedDbk, any DBK file with a two-digit number is
                                 // accepted. A later match overwrites DbkNum until ACF, CSF and a
                                 // DBK file have all been seen.
-                                Match m = Regex.Match(obj[i], string.Format("{0}_DBK_[0-9][0-9].DBF", mask.Replace("\\", @"\\")), RegexOptions.IgnoreCase);
+                                Match m = Regex.Match(Files[i], string.Format("{0}_DBK_[0-9][0-9].DBF", mask.Replace("\\", @"\\")), RegexOptions.IgnoreCase);
 
                                 if (m.Success)
                                 {
@@ -1159,7 +1158,7 @@ namespace NorlaRex.Utilities.Utils
 
                                     // mask.Length + 5 skips "_DBK_", so a path ending in
                                     // ABC_DBK_05.DBF gives "05".
-                                    DirWb.DbkNum = obj[i].Substring(mask.Length + 5, 2);
+                                    DirWb.DbkNum = Files[i].Substring(mask.Length + 5, 2);
 
                                 }
 
@@ -1171,12 +1170,12 @@ namespace NorlaRex.Utilities.Utils
                                 // ABC_DBK_05.DBF.
                                 string TestDbk = string.Format("{0}_DBK_{1}.DBF", mask.ToUpper(), ForcedDbk);
 
-                                if (obj[i].ToUpper().Equals(TestDbk, StringComparison.OrdinalIgnoreCase))
+                                if (Files[i].ToUpper().Equals(TestDbk, StringComparison.OrdinalIgnoreCase))
 
                                 {
                                     Dbkfound = true;
 
-                                    DirWb.DbkNum = obj[i].Substring(mask.Length + 5, 2);
+                                    DirWb.DbkNum = Files[i].Substring(mask.Length + 5, 2);
                                 }
 
 
@@ -1333,12 +1332,12 @@ namespace NorlaRex.Utilities.Utils
                             if (!oRecSet.EOF)
                             {
                                 string TheShortLabel = "";
-                                string SBky = (oRecSet.Fields["Value"].Value).o().Trim();
+                                string ParamValue = (oRecSet.Fields["Value"].Value).o().Trim();
                                 // The dates are built from the ddMMyyyy blocks with explicit
                                 // numbers, so the current culture plays no part. Characters 8–15
                                 // give the start and the last 8 the end.
-                                DateTime TheBegin = new DateTime(int.Parse(SBky.Substring(12, 4)), int.Parse(SBky.Substring(10, 2)), int.Parse(SBky.Substring(8, 2)));
-                                DateTime TheEnd = new DateTime(int.Parse(SBky.Substring(SBky.Length - 4, 4)), int.Parse(SBky.Substring(SBky.Length - 6, 2)), int.Parse(SBky.Substring(SBky.Length - 8, 2)));
+                                DateTime TheBegin = new DateTime(int.Parse(ParamValue.Substring(12, 4)), int.Parse(ParamValue.Substring(10, 2)), int.Parse(ParamValue.Substring(8, 2)));
+                                DateTime TheEnd = new DateTime(int.Parse(ParamValue.Substring(ParamValue.Length - 4, 4)), int.Parse(ParamValue.Substring(ParamValue.Length - 6, 2)), int.Parse(ParamValue.Substring(ParamValue.Length - 8, 2)));
 
                                 oRecSet.MoveFirst();
                                 oRecSet.Find(string.Format("ID='BOOKYEAR{0}.ShortLabel'", i));
@@ -1380,7 +1379,7 @@ namespace NorlaRex.Utilities.Utils
 
                                 // This is the number of period dates; a 112-character value gives
                                 // 12.
-                                ADODBInitField(ref rs, "Periods", ((SBky.Length - 16) / 8));
+                                ADODBInitField(ref rs, "Periods", ((ParamValue.Length - 16) / 8));
                                 ADODBInitField(ref rs, "Year_Begin", TheBegin.Year);
                                 ADODBInitField(ref rs, "Year_End", TheEnd.Year);
                                 ADODBInitField(ref rs, "Bky_Start", TheBegin);
@@ -1404,18 +1403,18 @@ namespace NorlaRex.Utilities.Utils
 
                             if (!oRecSet.EOF)
                             {
-                                string SBky = (oRecSet.Fields["Value"].Value).o().Trim();
-                                DateTime TheBegin = new DateTime(int.Parse(SBky.Substring(12, 4)), int.Parse(SBky.Substring(10, 2)), int.Parse(SBky.Substring(8, 2)));
-                                DateTime TheEnd = new DateTime(int.Parse(SBky.Substring(SBky.Length - 4, 4)), int.Parse(SBky.Substring(SBky.Length - 6, 2)), int.Parse(SBky.Substring(SBky.Length - 8, 2)));
-                                int TheDuree = (SBky.Length - 16) / 8;
+                                string ParamValue = (oRecSet.Fields["Value"].Value).o().Trim();
+                                DateTime TheBegin = new DateTime(int.Parse(ParamValue.Substring(12, 4)), int.Parse(ParamValue.Substring(10, 2)), int.Parse(ParamValue.Substring(8, 2)));
+                                DateTime TheEnd = new DateTime(int.Parse(ParamValue.Substring(ParamValue.Length - 4, 4)), int.Parse(ParamValue.Substring(ParamValue.Length - 6, 2)), int.Parse(ParamValue.Substring(ParamValue.Length - 8, 2)));
+                                int TheDuree = (ParamValue.Length - 16) / 8;
 
                                 for (int j = 0; j < TheDuree + 1; j++)
                                 {
                                     // Block j starts at offset j*8 and is read as ddMMyyyy; j = 1
                                     // is the year's start date.
-                                    string TheCurYear = SBky.Substring((j * 8 + 4), 4);
-                                    string TheCurMonth = SBky.Substring((j * 8 + 2), 2);
-                                    string TheCurday = SBky.Substring((j * 8), 2);
+                                    string TheCurYear = ParamValue.Substring((j * 8 + 4), 4);
+                                    string TheCurMonth = ParamValue.Substring((j * 8 + 2), 2);
+                                    string TheCurday = ParamValue.Substring((j * 8), 2);
 
 
                                     DateTime TheBeginPrd = new DateTime(int.Parse(TheCurYear), int.Parse(TheCurMonth), int.Parse(TheCurday));
