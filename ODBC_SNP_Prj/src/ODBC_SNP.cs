@@ -363,7 +363,7 @@ namespace ODBC_SNP_Prj
                 }
             }
 
-            String NsglRequest = Sql.Replace("<[CSMB]>", Csmb);
+            String TheRequest = Sql.Replace("<[CSMB]>", Csmb);
 
             try
             {
@@ -372,7 +372,7 @@ namespace ODBC_SNP_Prj
                 else
                 {
                     pMyRecset.CursorLocation = ADODB.CursorLocationEnum.adUseClient;
-                    pMyRecset.Open(NsglRequest, ConnStr, ADODB.CursorTypeEnum.adOpenStatic, ADODB.LockTypeEnum.adLockReadOnly, -1);
+                    pMyRecset.Open(TheRequest, ConnStr, ADODB.CursorTypeEnum.adOpenStatic, ADODB.LockTypeEnum.adLockReadOnly, -1);
                     pMyRecset.ActiveConnection = null; //dconnection of pMyRecset
                     RetVal = true;
                 }
@@ -451,14 +451,14 @@ namespace ODBC_SNP_Prj
                             }
 
                             String extrSql;
-                            Boolean lenOK = false;
+                            Boolean Allowed = false;
                             String GS_FlashRestrictTo = TheRec.Fields["RestrictedTo"].Value.o();
 
                             if (!string.IsNullOrEmpty(GS_FlashRestrictTo))
                             {         // RestrictedTo,  username, username, username, 
                                 if (!string.IsNullOrEmpty(FlashUser) && GS_FlashRestrictTo.Split(',').Any(u => u.Trim().Equals(FlashUser, StringComparison.OrdinalIgnoreCase)))
                                 {
-                                    lenOK = true;
+                                    Allowed = true;
                                 }
                             }
                             else
@@ -466,20 +466,20 @@ namespace ODBC_SNP_Prj
                                 if (FlashLevel != -1)    // Flash User authenti
                                 {
                                     if (string.IsNullOrEmpty(TheRec.Fields["Level"].Value.o()))
-                                    { lenOK = true; }    // Level Numerique Vide Pour tous le monde 
+                                    { Allowed = true; }    // Level Numerique Vide Pour tous le monde 
                                     else
                                     {
                                         if (int.Parse(TheRec.Fields["Level"].Value.o()) <= FlashLevel)
-                                            lenOK = true;
+                                            Allowed = true;
                                     }
                                 }
                                 else
                                 {  // User Not authenti
-                                    lenOK = true;
+                                    Allowed = true;
                                 }
                             }
 
-                            if (lenOK == true)
+                            if (Allowed == true)
                             {
                                 if (!string.IsNullOrEmpty(TheRec.Fields["Button_Title" + lngRes].Value.o()))
                                 {
@@ -628,7 +628,7 @@ namespace ODBC_SNP_Prj
                     }
                 }
 
-                String NsglRequest = Sql.Replace("<[CSMB]>", Csmb);
+                String TheRequest = Sql.Replace("<[CSMB]>", Csmb);
 
                 try
                 {
@@ -637,7 +637,7 @@ namespace ODBC_SNP_Prj
                     else
                     {
                         pMyRecset.CursorLocation = ADODB.CursorLocationEnum.adUseClient;
-                        pMyRecset.Open(NsglRequest, ConnStr, ADODB.CursorTypeEnum.adOpenStatic, ADODB.LockTypeEnum.adLockReadOnly, -1);
+                        pMyRecset.Open(TheRequest, ConnStr, ADODB.CursorTypeEnum.adOpenStatic, ADODB.LockTypeEnum.adLockReadOnly, -1);
                         pMyRecset.ActiveConnection = null; //dconnection of pMyRecset
                         RetVal = true;
                     }
@@ -825,9 +825,9 @@ namespace ODBC_SNP_Prj
             String[] ZonCsf;
             String[] ZonAcf;
             string[] Analib = null;
-            string[] DbaNum = new string[3]; // Reasemblement des trois ZONE EN UNE pour un Dimontionnel 
+            string[] ZonxxGrp = new string[3]; // Reasemblement des trois ZONE EN UNE pour un Dimontionnel 
 
-            String[,] ConnectStr = null;
+            String[,] ZoneParams = null;
             string tmpConn = null;
             Regex ZonanaRegX = new Regex("^ZONANA[0-9]");
             Boolean retVal; if (string.IsNullOrEmpty(ZonAnaFld)) ZonAnaFld = string.Empty;
@@ -870,22 +870,22 @@ namespace ODBC_SNP_Prj
                         TheRec.Find(string.Format("ID='SigGlParamZone{0}.Params'", n), 0, ADODB.SearchDirectionEnum.adSearchForward, 0);
                         if (!TheRec.EOF)
                         {
-                            String kol = ((string)TheRec.Fields["Value"].Value).Trim();
+                            String ZoneText = ((string)TheRec.Fields["Value"].Value).Trim();
                             Dictionary<string, string> wpCol;
                             wpCol = new Dictionary<string, string>();
-                            ConnectStr = new string[2, 0];
+                            ZoneParams = new string[2, 0];
 
-                            decoupe_CmsString_InArray(kol, ref ConnectStr, ref wpCol, ",");
-                            for (int i = 0; i < ConnectStr.GetLength(1); i++)
+                            decoupe_CmsString_InArray(ZoneText, ref ZoneParams, ref wpCol, ",");
+                            for (int i = 0; i < ZoneParams.GetLength(1); i++)
                             {
-                                if (ZonanaRegX.IsMatch(ConnectStr[1, i]))
+                                if (ZonanaRegX.IsMatch(ZoneParams[1, i]))
                                 {
                                     ZonCpt += 1;
-                                    String TheNum = ConnectStr[1, i].Substring(6);
+                                    String TheNum = ZoneParams[1, i].Substring(6);
                                     Zonana[ZonCpt] = wpCol["TIT1"];
                                     Analib[ZonCpt] = wpCol["TIT1"];
                                     ZonAnaFld = String.Format("{0},Ant.Zonana{1}{2}", ZonAnaFld, TheNum, (!string.IsNullOrEmpty(Zonana[ZonCpt]) ? string.Format(" as [{0}]", Zonana[ZonCpt]) : string.Empty));
-                                    DbaNum[0] = string.Format("{0},Ant.Zonana{1}", DbaNum[0], TheNum);
+                                    ZonxxGrp[0] = string.Format("{0},Ant.Zonana{1}", ZonxxGrp[0], TheNum);
                                     break;
                                 }
                                 else if (i > 100) { break; }
@@ -906,18 +906,18 @@ namespace ODBC_SNP_Prj
                         TheRec.Find(string.Format("ID='SigCsParamZone{0}.Params'", n), 0, ADODB.SearchDirectionEnum.adSearchForward, 0);
                         if (!TheRec.EOF)
                         {
-                            String kol = ((string)TheRec.Fields["Value"].Value).Trim();
+                            String ZoneText = ((string)TheRec.Fields["Value"].Value).Trim();
                             Dictionary<string, string> wpCol;
                             wpCol = new Dictionary<string, string>();
-                            ConnectStr = new string[2, 0];
-                            decoupe_CmsString_InArray(kol, ref ConnectStr, ref wpCol, ",");
+                            ZoneParams = new string[2, 0];
+                            decoupe_CmsString_InArray(ZoneText, ref ZoneParams, ref wpCol, ",");
 
-                            for (int i = 0; i < ConnectStr.GetLength(1); i++)
+                            for (int i = 0; i < ZoneParams.GetLength(1); i++)
                             {
-                                if (ZonRegX.IsMatch(ConnectStr[1, i]))
+                                if (ZonRegX.IsMatch(ZoneParams[1, i]))
                                 {
                                     ZonCpt += 1;
-                                    String TheNum = ConnectStr[1, i].Substring(3);
+                                    String TheNum = ZoneParams[1, i].Substring(3);
                                     ZonCsf[ZonCpt] = wpCol["TIT1"];
                                     for (int u = 0; u < Analib.Length; u++)
                                     {
@@ -930,7 +930,7 @@ namespace ODBC_SNP_Prj
                                         }
                                     }
                                     ZonCsfFld = String.Format("{0},csf.Zon{1}{2}", ZonCsfFld, TheNum, (!string.IsNullOrEmpty(ZonCsf[ZonCpt]) ? string.Format(" as [{0}]", ZonCsf[ZonCpt]) : string.Empty));
-                                    DbaNum[2] = string.Format("{0},csf.Zon{1}", DbaNum[2], TheNum);
+                                    ZonxxGrp[2] = string.Format("{0},csf.Zon{1}", ZonxxGrp[2], TheNum);
                                     break;
                                 }
                                 else if (i > 100) { break; }
@@ -951,17 +951,17 @@ namespace ODBC_SNP_Prj
                         TheRec.Find(string.Format("ID='SigGlParamZone{0}.Params'", n), 0, ADODB.SearchDirectionEnum.adSearchForward, 0);
                         if (!TheRec.EOF)
                         {
-                            String kol = ((string)TheRec.Fields["Value"].Value).Trim();
+                            String ZoneText = ((string)TheRec.Fields["Value"].Value).Trim();
                             Dictionary<string, string> wpCol;
                             wpCol = new Dictionary<string, string>();
-                            ConnectStr = new string[2, 0];
-                            decoupe_CmsString_InArray(kol, ref ConnectStr, ref wpCol, ",");
-                            for (int i = 0; i < ConnectStr.GetLength(1); i++)
+                            ZoneParams = new string[2, 0];
+                            decoupe_CmsString_InArray(ZoneText, ref ZoneParams, ref wpCol, ",");
+                            for (int i = 0; i < ZoneParams.GetLength(1); i++)
                             {
-                                if (ZonGRegX.IsMatch(ConnectStr[1, i]))
+                                if (ZonGRegX.IsMatch(ZoneParams[1, i]))
                                 {
                                     ZonCpt += 1;
-                                    String TheNum = ConnectStr[1, i].Substring(6);
+                                    String TheNum = ZoneParams[1, i].Substring(6);
                                     ZonAcf[ZonCpt] = wpCol["TIT1"];
                                     for (int u = 0; u < Analib.Length; u++)
                                     {
@@ -975,7 +975,7 @@ namespace ODBC_SNP_Prj
                                         }
                                     }
                                     ZonAcfFld = String.Format("{0},acf.ZonGen{1}{2}", ZonAcfFld, TheNum, (!string.IsNullOrEmpty(ZonAcf[ZonCpt]) ? string.Format(" as [{0}]", ZonAcf[ZonCpt]) : string.Empty));
-                                    DbaNum[1] = string.Format("{0},acf.ZonGen{1}", DbaNum[1], TheNum);
+                                    ZonxxGrp[1] = string.Format("{0},acf.ZonGen{1}", ZonxxGrp[1], TheNum);
                                     break;
                                 }
                                 else if (i > 100) { break; }
@@ -1009,17 +1009,17 @@ namespace ODBC_SNP_Prj
                         }
                     }
                 }
-                if (DbaNum != null)
+                if (ZonxxGrp != null)
                 {
                     for (int i = 0; i < 3; i++)
                     {
                         if ((i == 0))
                         {
-                            myZonxxGrp = DbaNum[i];
+                            myZonxxGrp = ZonxxGrp[i];
                         }
                         else
                         {
-                            myZonxxGrp = myZonxxGrp + "|" + DbaNum[i];
+                            myZonxxGrp = myZonxxGrp + "|" + ZonxxGrp[i];
                         }
                     }
                 }
@@ -1046,10 +1046,10 @@ namespace ODBC_SNP_Prj
 
             try
             {
-                int Incida = 0;
+                int ItemCount = 0;
                 string SeStr = string.Empty;
-                int SeString;
-                int SeString2 = 0;
+                int PosEqual;
+                int PosSepar = 0;
                 string TheItem = string.Empty;
                 string TheDat = string.Empty;
                 Int32 i;
@@ -1064,31 +1064,31 @@ namespace ODBC_SNP_Prj
 
                     do
                     {
-                        SeString = SeStr.IndexOf("=", i);
+                        PosEqual = SeStr.IndexOf("=", i);
 
-                        if (SeString > 0)
+                        if (PosEqual > 0)
                         {
                             if (SeStr.Substring(i, 1) == separ) { i++; }
-                            TheItem = SeStr.Substring(i, SeString - i).ToUpper();
-                            SeString2 = SeStr.IndexOf(separ, SeString + 1);
-                            if (SeString2 > 0)
+                            TheItem = SeStr.Substring(i, PosEqual - i).ToUpper();
+                            PosSepar = SeStr.IndexOf(separ, PosEqual + 1);
+                            if (PosSepar > 0)
                             {
-                                TheDat = SeStr.Substring(SeString + 1, SeString2 - (SeString + 1)).Trim();
-                                i = SeString2 + 1;
+                                TheDat = SeStr.Substring(PosEqual + 1, PosSepar - (PosEqual + 1)).Trim();
+                                i = PosSepar + 1;
                             }
                             else
                             {
-                                TheDat = SeStr.Substring(SeString + 1).Trim(); i = SeStr.Length;
+                                TheDat = SeStr.Substring(PosEqual + 1).Trim(); i = SeStr.Length;
                             }
 
-                            Incida += 1; Zitm.Add(TheItem); Zdat.Add(TheDat);
+                            ItemCount += 1; Zitm.Add(TheItem); Zdat.Add(TheDat);
                             if (strCol != null) { strCol[TheItem] = TheDat; }
                         }
                     }
-                    while (SeString != -1);
+                    while (PosEqual != -1);
                 }
 
-                Line_Item = new string[2, Incida];
+                Line_Item = new string[2, ItemCount];
                 for (int n = 0; n < Zitm.Count; n++)
                 {
                     Line_Item[0, n] = Zitm[n];
@@ -1606,18 +1606,18 @@ namespace ODBC_SNP_Prj
             string ErrorVal = "";
             if (!TestRegistryActivation("Software\\Rensaren\\DirectWinbooks", "CodeActivation", ref ErrorVal))
             { BigRetMsg = ErrorVal; return false; }
-            NorlaRex.Utilities.Utils.WinBooksUtils exe = new NorlaRex.Utilities.Utils.WinBooksUtils();
+            NorlaRex.Utilities.Utils.WinBooksUtils WbUtils = new NorlaRex.Utilities.Utils.WinBooksUtils();
 
-            return exe.WB_Compose_Hst(DirData, WBCodeDir, WBCodeIn, MaxBky, ref BigRetMsg, CurBkyFirst, Trace, ByMonth, PandL);
+            return WbUtils.WB_Compose_Hst(DirData, WBCodeDir, WBCodeIn, MaxBky, ref BigRetMsg, CurBkyFirst, Trace, ByMonth, PandL);
         }
 
         public Boolean Make_WB_Slbky(string TheDirDossier, string WBCodeIn, ref string BigRetMsg, Boolean Trace = false)
         {
             string OrdVal = "";
             TheDirDossier = NorlaRex.Utilities.Extended.StringEx.Check_End_Directory(TheDirDossier, false);
-            NorlaRex.Utilities.Utils.WinBooksUtils exe = new NorlaRex.Utilities.Utils.WinBooksUtils();
+            NorlaRex.Utilities.Utils.WinBooksUtils WbUtils = new NorlaRex.Utilities.Utils.WinBooksUtils();
 
-            if (exe.SLBKY_Make_DBF(TheDirDossier, WBCodeIn, Trace, ref OrdVal))
+            if (WbUtils.SLBKY_Make_DBF(TheDirDossier, WBCodeIn, Trace, ref OrdVal))
             {
                 return true;
             }
@@ -1747,7 +1747,7 @@ namespace ODBC_SNP_Prj
         public bool Check_User_Tab(string PathMdb, string Login, string FlashUserChk, ref Boolean TabPlus, ref Boolean TabPro, ref Boolean TabLogi, ref Boolean TabFlash, ref string BigRetmsg)
         {
             const string ConnMdbStr = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=<[THEMDB]>;Persist Security Info=False";
-            ADODB.Connection acnc = new ADODB.Connection();
+            ADODB.Connection TheLogConn = new ADODB.Connection();
             ADODB.Recordset TheLogRec = new ADODB.Recordset();
             if (!File.Exists(PathMdb))
             { BigRetmsg = "Invalid Controller"; return false; }
@@ -1756,9 +1756,9 @@ namespace ODBC_SNP_Prj
 
             try
             {
-                acnc.CursorLocation = ADODB.CursorLocationEnum.adUseClient;
-                acnc.Open(DbFn, "", "", -1);
-                TheLogRec.Open(string.Format("Select Password,Userlogin,TabPlus,TabPro,TabLogi,TabFlash,Snapi_User from Users where Snapi_User=True"), acnc, ADODB.CursorTypeEnum.adOpenStatic, ADODB.LockTypeEnum.adLockReadOnly, -1);
+                TheLogConn.CursorLocation = ADODB.CursorLocationEnum.adUseClient;
+                TheLogConn.Open(DbFn, "", "", -1);
+                TheLogRec.Open(string.Format("Select Password,Userlogin,TabPlus,TabPro,TabLogi,TabFlash,Snapi_User from Users where Snapi_User=True"), TheLogConn, ADODB.CursorTypeEnum.adOpenStatic, ADODB.LockTypeEnum.adLockReadOnly, -1);
 
                 if (TheLogRec.State == (int)ADODB.ObjectStateEnum.adStateClosed)
                 {
@@ -1769,7 +1769,7 @@ namespace ODBC_SNP_Prj
 
                 if (TheLogRec.EOF == true)
                 {
-                    CloseRecset(ref TheLogRec); CloseConn(ref acnc);
+                    CloseRecset(ref TheLogRec); CloseConn(ref TheLogConn);
                     TabPlus = true; TabPro = true; TabLogi = true; TabFlash = true;
                     return true;
                 }
@@ -1781,7 +1781,7 @@ namespace ODBC_SNP_Prj
                 }
                 if (TheLogRec.EOF == true)
                 {
-                    BigRetmsg = "Invalid Login"; CloseRecset(ref TheLogRec); CloseConn(ref acnc);
+                    BigRetmsg = "Invalid Login"; CloseRecset(ref TheLogRec); CloseConn(ref TheLogConn);
                     TabPlus = false; TabPro = false; TabLogi = false; TabFlash = false;
                     return false;
                 }
@@ -1792,16 +1792,16 @@ namespace ODBC_SNP_Prj
                     TabPro = Boolean.Parse(TheLogRec.Fields["TabPro"].Value.o());
                     TabLogi = Boolean.Parse(TheLogRec.Fields["TabLogi"].Value.o());
                     TabFlash = Boolean.Parse(TheLogRec.Fields["TabFlash"].Value.o());
-                    CloseRecset(ref TheLogRec); CloseConn(ref acnc); return true;
+                    CloseRecset(ref TheLogRec); CloseConn(ref TheLogConn); return true;
                 }
                 else
                 {
                     BigRetmsg = "Invalid Login or Password"; TabPlus = false; TabPro = false; TabLogi = false; TabFlash = false;
-                    CloseRecset(ref TheLogRec); CloseConn(ref acnc); return false;
+                    CloseRecset(ref TheLogRec); CloseConn(ref TheLogConn); return false;
                 }
             }
             catch (Exception exc)
-            { CloseRecset(ref TheLogRec); CloseConn(ref acnc); BigRetmsg = exc.Message; return false; }
+            { CloseRecset(ref TheLogRec); CloseConn(ref TheLogConn); BigRetmsg = exc.Message; return false; }
         }  // Check_User_Tab
         #endregion
 
@@ -1812,9 +1812,9 @@ namespace ODBC_SNP_Prj
             try
             {
                 object rsPathManager = "";
-                string localkind = "";
+                string RegRetMsg = "";
                 NorlaRex.Utilities.Utils.Registre.GetRegValue(Registry.CurrentUser, "Software\\Rensaren\\DirectWinbooks", "PathManager", ref rsPathManager,
-                    ref localkind, null);
+                    ref RegRetMsg, null);
                 string rsFullPath = (rsPathManager as string);
                 var exe = new Process();
 
@@ -1835,7 +1835,7 @@ namespace ODBC_SNP_Prj
                 exe.StartInfo.FileName = rsFullPath;
                 exe.StartInfo.Arguments = ManagerCode;
                 exe.Start();
-                NorlaRex.Utilities.Utils.Registre.SetRegValue(Registry.CurrentUser, "Software\\Rensaren\\DirectWinbooks", "PathManager", rsFullPath, ref localkind, RegistryValueKind.Unknown);
+                NorlaRex.Utilities.Utils.Registre.SetRegValue(Registry.CurrentUser, "Software\\Rensaren\\DirectWinbooks", "PathManager", rsFullPath, ref RegRetMsg, RegistryValueKind.Unknown);
             }
             catch (Exception exc)
             { BigRetMsg = exc.Message; return false; }
@@ -1847,9 +1847,9 @@ namespace ODBC_SNP_Prj
             try
             {
                 object rsPathManager = "";
-                string localkind = "";
+                string RegRetMsg = "";
                 NorlaRex.Utilities.Utils.Registre.GetRegValue(Registry.CurrentUser, "Software\\Rensaren\\DirectWinbooks", "PathManager", ref rsPathManager,
-                    ref localkind, null);
+                    ref RegRetMsg, null);
                 string rsFullPath = (rsPathManager as string);
                 var exe = new Process();
 
@@ -1869,7 +1869,7 @@ namespace ODBC_SNP_Prj
                 }
                 exe.StartInfo.FileName = rsFullPath;
                 exe.Start();
-                NorlaRex.Utilities.Utils.Registre.SetRegValue(Registry.CurrentUser, "Software\\Rensaren\\DirectWinbooks", "PathManager", rsFullPath, ref localkind, RegistryValueKind.Unknown);
+                NorlaRex.Utilities.Utils.Registre.SetRegValue(Registry.CurrentUser, "Software\\Rensaren\\DirectWinbooks", "PathManager", rsFullPath, ref RegRetMsg, RegistryValueKind.Unknown);
             }
             catch (Exception exc)
             { BigRetMsg = exc.Message; return false; }
@@ -1881,9 +1881,9 @@ namespace ODBC_SNP_Prj
             try
             {
                 object rsPathManager = "";
-                string localkind = "";
+                string RegRetMsg = "";
                 NorlaRex.Utilities.Utils.Registre.GetRegValue(Registry.CurrentUser, "Software\\Rensaren\\DirectWinbooks", "PathManager", ref rsPathManager,
-                    ref localkind, null);
+                    ref RegRetMsg, null);
                 string rsFullPath = (rsPathManager as string);
                 var exe = new Process();
 
@@ -1903,7 +1903,7 @@ namespace ODBC_SNP_Prj
                 }
                 exe.StartInfo.FileName = rsFullPath;
                 exe.Start();
-                NorlaRex.Utilities.Utils.Registre.SetRegValue(Registry.CurrentUser, "Software\\Rensaren\\DirectWinbooks", "PathManager", rsFullPath, ref localkind, RegistryValueKind.Unknown);
+                NorlaRex.Utilities.Utils.Registre.SetRegValue(Registry.CurrentUser, "Software\\Rensaren\\DirectWinbooks", "PathManager", rsFullPath, ref RegRetMsg, RegistryValueKind.Unknown);
             }
             catch (Exception exc)
             { BigRetMsg = exc.Message; return false; }
