@@ -834,6 +834,8 @@ namespace NorlaRex.Utilities.Utils
 
                         for (int i = BkyCpt - 1; i >= DbkOrigine; i--)
                         {
+                            // The year's columns, named as in the CREATE above.
+                            string ColSuffix = Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4);
                             for (int j = 0; j < Wb_Hist.Arr_Dir_WB[i].Arr_Acf.Length; j++)
                             {
 
@@ -857,9 +859,9 @@ namespace NorlaRex.Utilities.Utils
 
                                         recDst_AFG.Fields["NUMBER"].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Number;
 
-                                        recDst_AFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Credit;
-                                        recDst_AFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Debit;
-                                        recDst_AFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Solde;
+                                        recDst_AFG.Fields["Cre_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Credit;
+                                        recDst_AFG.Fields["Deb_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Debit;
+                                        recDst_AFG.Fields["Sol_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Solde;
 
                                         recDst_AFG.Update(System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                                     }
@@ -868,9 +870,9 @@ namespace NorlaRex.Utilities.Utils
                                 {
                                     // An account already added by a newer year keeps its row and
                                     // only gains this year's columns.
-                                    recDst_AFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Credit;
-                                    recDst_AFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Debit;
-                                    recDst_AFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Solde;
+                                    recDst_AFG.Fields["Cre_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Credit;
+                                    recDst_AFG.Fields["Deb_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Debit;
+                                    recDst_AFG.Fields["Sol_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Acf[j].Solde;
 
                                     recDst_AFG.Update(System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                                 }
@@ -887,6 +889,7 @@ namespace NorlaRex.Utilities.Utils
 
                         for (int i = BkyCpt - 1; i >= DbkOrigine; i--)
                         {
+                            string ColSuffix = Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4);
                             for (int j = 0; j < Wb_Hist.Arr_Dir_WB[i].Arr_Csf.Length; j++)
                             {
 
@@ -906,9 +909,9 @@ namespace NorlaRex.Utilities.Utils
 
                                         recDst_SFG.Fields["NUMBER"].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Number;
 
-                                        recDst_SFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Credit;
-                                        recDst_SFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Debit;
-                                        recDst_SFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Solde;
+                                        recDst_SFG.Fields["Cre_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Credit;
+                                        recDst_SFG.Fields["Deb_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Debit;
+                                        recDst_SFG.Fields["Sol_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Solde;
                                         // TYPE is written only on insert, so it comes from the
                                         // newest year that holds the account.
                                         recDst_SFG.Fields["TYPE"].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Type;
@@ -918,9 +921,9 @@ namespace NorlaRex.Utilities.Utils
                                 }
                                 else
                                 {
-                                    recDst_SFG.Fields["Cre_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Credit;
-                                    recDst_SFG.Fields["Deb_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Debit;
-                                    recDst_SFG.Fields["Sol_" + Wb_Hist.Arr_Dir_WB[i].Bky_Short.Replace(".", "").Right(4)].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Solde;
+                                    recDst_SFG.Fields["Cre_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Credit;
+                                    recDst_SFG.Fields["Deb_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Debit;
+                                    recDst_SFG.Fields["Sol_" + ColSuffix].Value = Wb_Hist.Arr_Dir_WB[i].Arr_Csf[j].Solde;
 
                                     recDst_SFG.Update(System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                                 }
