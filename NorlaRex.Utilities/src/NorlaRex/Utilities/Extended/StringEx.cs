@@ -64,7 +64,7 @@ namespace NorlaRex.Utilities.Extended
         /// </summary>
         public static string GetChildDirectory(this string directory)
         {
-            return Path.GetFileName(directory.TrimEnd('\\', '/'));
+            return Path.GetFileName(directory.Check_End_Directory(false));
         }
 
         public static bool IsMail(this string source)
@@ -74,7 +74,7 @@ namespace NorlaRex.Utilities.Extended
 
         public static List<string> SplitMulti(this string source, string separator)
         {
-            return source.Split(new[] { separator }, StringSplitOptions.None).ToList();
+            return source.SplitMultiToTable(separator).ToList();
         }
 
         public static string[] SplitMultiToTable(this string source, string separator)
